@@ -116,7 +116,7 @@ namespace ElraVel.Core {
                 }
 
                 ssh.HostKeyReceived += handleHostKey;  sftp.HostKeyReceived += handleHostKey;
-                try { ssh.Connect(); sftp.Connect(); }
+                try { await Task.Run(() => { ssh.Connect(); sftp.Connect(); }).ConfigureAwait(false); }
                 catch (Renci.SshNet.Common.SshAuthenticationException) when (hostKeyProblem == null) { return Fail(result, "Authentication failed (wrong SSH user/password)."); }
                 catch (SocketException e) when (hostKeyProblem == null)          { return Fail(result, $"Cannot connect to {req.ServerIp}:{req.Port} — {e.Message}"); }
                 catch (Exception e)          { return Fail(result, hostKeyProblem ?? "SSH connect failed: " + e.Message); }

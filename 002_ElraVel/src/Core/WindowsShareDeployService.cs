@@ -237,7 +237,7 @@ public class WindowsShareDeployService
             if (ShouldSkip(rel)) { copied++; continue; }
 
             var dest = Path.Combine(destination, rel);
-            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dest))!);
             File.Copy(file, dest, overwrite: true);
             copied++;
 
