@@ -14,13 +14,14 @@ public sealed class ManagementServerFixture : IDisposable
     public string Url { get; }
     public string Secret { get; }
     public string OperatorToken { get; }
+    public string Stubs { get; }
     private readonly string _pid;
 
     public ManagementServerFixture()
     {
         var root = AppDomain.CurrentDomain.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        var stubs = Path.Combine(root, "stubs");
+        var stubs = Stubs = Path.Combine(root, "stubs");
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -34,7 +35,7 @@ public sealed class ManagementServerFixture : IDisposable
         OperatorToken = Run("php", $"{stubs}/PHP_Server/mint_operator_token.php admin");
     }
 
-    private static string Run(string file, string arguments)
+    public static string Run(string file, string arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, UseShellExecute = false })!;
         var output = process.StandardOutput.ReadToEnd().Trim();

@@ -149,8 +149,8 @@ public static class UpdateChecker
                     return null;
                 }
 
-                await using var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-                await using var target = File.Create(installer);
+                using var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+                using var target = File.Create(installer);
                 await CopyWithLimitAsync(source, target, MaxInstallerBytes).ConfigureAwait(false);
             }
 
