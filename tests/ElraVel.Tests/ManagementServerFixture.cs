@@ -35,6 +35,9 @@ public sealed class ManagementServerFixture : IDisposable
         OperatorToken = Run("php", $"{stubs}/PHP_Server/mint_operator_token.php admin");
     }
 
+    /// <summary>The stand-in's database answering <paramref name="query"/>, as the mysql client prints it.</summary>
+    public string Sql(string query) => Run("mysql", $"-N -B -r elravel_db -e \"{query}\"");
+
     public static string Run(string file, string arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, UseShellExecute = false })!;

@@ -102,8 +102,8 @@ public class SystemInfoCollector
    info.SupportPassword = SupportIdentity.Password;
    info.SupportPasswordNonce = SupportIdentity.PasswordNonce;
   });
-  // The agent's certificate does not exist yet; its thumbprint goes here once it does.
-  info.CertThumbprint = "";
+  // Viewers pin the agent's own session certificate by this thumbprint.
+  Fill("certificate", () => info.CertThumbprint = AgentCertificate.Current.Thumbprint);
   Fill("current user", () => info.CurrentUser = Environment.UserDomainName + "\\" + Environment.UserName);
   info.AgentVersion = AppConstants.AppVersion;
   Fill("unattended access", () => info.UnattendedEnabled = UnattendedAccess.IsEnabled);
