@@ -62,6 +62,9 @@ namespace ElraVel
                 System.Math.Max(minimum.Height, _close.Bottom + Padding.Bottom));
         }
 
+        /// <summary>Control.LogicalToDeviceUnits, which Mono lacks: the same scaling by the screen's DPI.</summary>
+        private new int LogicalToDeviceUnits(int value) { using var screen = Graphics.FromHwnd(IntPtr.Zero); return (int)System.Math.Round(value * screen.DpiX / 96f); }
+
         private int StackField(Label caption, Label value, int y)
         {
             caption.Location = new Point(caption.Left, y);

@@ -77,6 +77,8 @@ namespace ElraVel
         {
             this.DoubleBuffered = true;
             _startHidden = startHidden;
+            // Set before the window exists: Mono recreates a live window for ShowInTaskbar, loading it twice, and hangs doing so while it is minimised.
+            ShowInTaskbar = !startHidden;
             _isAgent = isAgent;
             InitializeComponent();
             WireMenuEvents();

@@ -23,7 +23,22 @@ internal static class Program
         {
             Log.Information("{App} {Version} starting ({Mode}).", AppConstants.AppTitle, AppConstants.AppVersion, mode);
             ConfigManager.MigrateUserConfigToMachine();
-            Console.WriteLine(CommandLine.Usage);
+            if (mode != RunMode.Application)
+            {
+                Console.WriteLine(CommandLine.Usage);
+                return 0;
+            }
+
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            var start = TrayStart(args, mode);
+            if (start.Join)
+            {
+                // Not connected to a server yet: nothing works until it is, so joining comes first.
+                using var join = new JoinForm();
+                if (join.ShowDialog() != DialogResult.OK) return 0;
+            }
+            Application.Run(new MainForm(startHidden: start.StartHidden, isAgent: start.IsAgent));
             return 0;
         }
         finally
@@ -31,4 +46,12 @@ internal static class Program
             Log.CloseAndFlush();
         }
     }
+
+    /// <summary>
+    /// How the tray application starts: with the join window first when this computer is not
+    /// connected to a server; then the main window, in the tray unless <c>--show</c>, and as the
+    /// agent unless the service is (<see cref="AgentRole"/>).
+    /// </summary>
+    internal static (bool Join, bool StartHidden, bool IsAgent) TrayStart(string[] args, RunMode mode)
+        => (!ConfigManager.IsConfigured(), !CommandLine.ShowWindow(args), AgentRole.TrayApplicationIsTheAgent(mode));
 }

@@ -153,7 +153,6 @@ public sealed partial class RemoteFilesForm : Form
         using var folder = new FolderBrowserDialog
         {
             Description = "Where should these be copied to?",
-            UseDescriptionForTitle = true,
         };
         if (folder.ShowDialog(this) != DialogResult.OK) return;
 

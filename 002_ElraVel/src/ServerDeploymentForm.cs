@@ -561,7 +561,7 @@ namespace ElraVel
             _txtWebRoot.Size     = new Size(300, 23);
             _txtWebRoot.Font     = new Font("Segoe UI", 10F);
             _txtWebRoot.Text     = @"C:\inetpub\wwwroot";
-            _txtWebRoot.PlaceholderText = @"e.g. C:\inetpub\wwwroot or D:\webroot";
+            new ToolTip().SetToolTip(_txtWebRoot, @"e.g. C:\inetpub\wwwroot or D:\webroot");
 
             // Linux-only: SSH user
             _lblSshUser.Text = "SSH Username";

@@ -76,6 +76,9 @@ public sealed class SessionSummaryForm : Form
             Math.Max(designer.Height, body.Height + _heading.Height + _close.Height + inset * 2 + LogicalToDeviceUnits(12)));
     }
 
+    /// <summary>Control.LogicalToDeviceUnits, which Mono lacks: the same scaling by the screen's DPI.</summary>
+    private new int LogicalToDeviceUnits(int value) { using var screen = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(value * screen.DpiX / 96f); }
+
     private void Close_Click(object? sender, EventArgs e) => Close();
 
     /// <summary>Bottom-right, matching the indicator bar it took over from, one

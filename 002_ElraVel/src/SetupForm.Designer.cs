@@ -238,7 +238,7 @@ namespace ElraVel {
             this._txtRelayHost.Location = new System.Drawing.Point(303, 120);
             this._txtRelayHost.Margin = new System.Windows.Forms.Padding(6);
             this._txtRelayHost.Name = "_txtRelayHost";
-            this._txtRelayHost.PlaceholderText = "relay.example.com";
+            new System.Windows.Forms.ToolTip().SetToolTip(this._txtRelayHost, "relay.example.com");
             this._txtRelayHost.Size = new System.Drawing.Size(320, 39);
             this._txtRelayHost.TabIndex = 4;
 
