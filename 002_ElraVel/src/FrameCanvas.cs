@@ -92,6 +92,7 @@ public sealed class FrameCanvas : Control
                 {
                     using var source = new MemoryStream(bytes, writable: false);
                     using var image = Image.FromStream(source);
+                    graph.SetClip(bounds); // Mono's source copy would otherwise clear the buffer outside the tile
                     graph.DrawImage(image, bounds);
                 }
                 catch (Exception ex)

@@ -2,6 +2,7 @@ using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using ElraVel.Core;
@@ -41,9 +42,16 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
         Assert.Equal(15, reader.ReadByte());
         Assert.NotEmpty(FrameProtocol.ReadMonitors(reader).Monitors);
         Assert.Equal(12, reader.ReadByte());
-        var (bounds, jpeg) = FrameProtocol.ReadTiled(reader)[0];
-        using (var tile = new Bitmap(new MemoryStream(jpeg)))
-            Assert.Equal(bounds.Size, tile.Size);
+        var tiles = FrameProtocol.ReadTiled(reader);
+        using (var tile = new Bitmap(new MemoryStream(tiles[0].Bytes)))
+            Assert.Equal(tiles[0].Bounds.Size, tile.Size);
+        using (var canvas = new FrameCanvas())
+        {
+            canvas.Reset(Screen.PrimaryScreen.Bounds.Size);
+            canvas.ApplyTiles(tiles);
+            var shown = (Bitmap)typeof(FrameCanvas).GetField("_buffer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(canvas);
+            Assert.All(tiles, t => Assert.Equal(255, shown.GetPixel(t.Bounds.X, t.Bounds.Y).A)); // the first frame fills the viewer's screen
+        }
 
         var input = InputLog().Length;
         Send(writer, (byte)15, 0, 0, (int)(MouseAction.HasPosition | MouseAction.LeftDown), 0, 0);
