@@ -206,7 +206,7 @@ public sealed class UnattendedAccessForm : Form
     {
         try
         {
-            var self = Environment.ProcessPath ?? Application.ExecutablePath;
+            var self = Application.ExecutablePath;
             var startInfo = new ProcessStartInfo(self)
             {
                 Arguments = "--install-service",
@@ -231,7 +231,7 @@ public sealed class UnattendedAccessForm : Form
     {
         try
         {
-            var self = Environment.ProcessPath ?? Application.ExecutablePath;
+            var self = Application.ExecutablePath;
             var startInfo = new ProcessStartInfo(self)
             {
                 Arguments = "--unattended-setup",

@@ -10,16 +10,23 @@
  *   credentials        one line per credential: type, target, persist, user name, blob (hex),
  *                      separated by tabs
  *   services/<name>    Name=Value lines as in the service's registry key (DisplayName, Type, Start,
- *                      ErrorControl, ImagePath, Description, FailureActions) plus State, the
- *                      SERVICE_* state QueryServiceStatus reports
+ *                      ErrorControl, ImagePath, Description, FailureActions)
+ *   services/<name>.lock  the lock file of the service's process: StartServiceW runs the ImagePath
+ *                      command under `mono-service -l:<this file>`, which holds a lock on it and
+ *                      writes its pid there. The service is running while the file is locked;
+ *                      SERVICE_CONTROL_STOP sends that pid SIGTERM, which mono-service answers by
+ *                      stopping the service.
  * A failing call sets errno to the Windows error code, which Marshal.GetLastWin32Error() returns.
  */
 #include <errno.h>
+#include <fcntl.h>
+#include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <sys/wait.h>
 #include <unistd.h>
 
 typedef int BOOL;
@@ -28,6 +35,7 @@ typedef uint16_t WCHAR;
 #define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_LEVEL 124
 #define ERROR_INVALID_SERVICE_CONTROL 1052
+#define ERROR_SERVICE_REQUEST_TIMEOUT 1053
 #define ERROR_SERVICE_ALREADY_RUNNING 1056
 #define ERROR_SERVICE_DOES_NOT_EXIST 1060
 #define ERROR_SERVICE_NOT_ACTIVE 1062
@@ -212,12 +220,27 @@ static int service_exists(const char *name)
     return access(service_path(name), F_OK) == 0;
 }
 
+static char *lock_path(const char *name)
+{
+    char rel[300];
+    snprintf(rel, sizeof rel, "services/%s.lock", name);
+    return state_path(rel);
+}
+
+/* Running while some process holds the lock on the service's lock file. */
 static int service_state(const char *name)
 {
-    char *line = get_line(service_path(name), "State=");
-    int state = line ? atoi(line + 6) : 0;
-    free(line);
-    return state;
+    int fd = open(lock_path(name), O_RDWR);
+    int locked = fd >= 0 && lockf(fd, F_TEST, 0) < 0;
+    if (fd >= 0) close(fd);
+    return locked ? SERVICE_RUNNING : SERVICE_STOPPED;
+}
+
+/* Waits up to 15 s for the service to reach `state`. */
+static int await_state(const char *name, int state)
+{
+    for (int i = 0; i < 150 && service_state(name) != state; i++) usleep(100000);
+    return service_state(name) == state;
 }
 
 static int service_set(const char *name, const char *key, const char *value)
@@ -357,8 +380,8 @@ void *CreateServiceW(void *manager, const WCHAR *service_name, const WCHAR *disp
         return NULL;
     }
     char *display = to_utf8(display_name), *image = to_utf8(binary_path);
-    fprintf(f, "DisplayName=%s\nType=%u\nStart=%u\nErrorControl=%u\nImagePath=%s\nState=%d\n",
-        display, service_type, start_type, error_control, image, SERVICE_STOPPED);
+    fprintf(f, "DisplayName=%s\nType=%u\nStart=%u\nErrorControl=%u\nImagePath=%s\n",
+        display, service_type, start_type, error_control, image);
     fclose(f);
     free(display);
     free(image);
@@ -374,13 +397,40 @@ BOOL DeleteService(sc_handle *service)
     return fail(errno == ENOENT ? ERROR_SERVICE_MARKED_FOR_DELETE : ERROR_ACCESS_DENIED);
 }
 
-/* Records the service as running; the process behind ImagePath is not started. */
+/*
+ * Runs `mono-service -l:<lock file> <ImagePath>` ("<exe>" and its arguments), detached with the
+ * caller's environment, and returns once that process holds its lock.
+ */
 BOOL StartServiceW(sc_handle *service, uint32_t argument_count, const WCHAR **arguments)
 {
     (void)argument_count; (void)arguments;
     if (!service_exists(service->name)) return fail(ERROR_SERVICE_MARKED_FOR_DELETE);
     if (service_state(service->name) == SERVICE_RUNNING) return fail(ERROR_SERVICE_ALREADY_RUNNING);
-    return service_set(service->name, "State", "4") < 0 ? fail(ERROR_ACCESS_DENIED) : 1;
+
+    char *image = get_line(service_path(service->name), "ImagePath="), *p = image + 10;
+    char lock[4200], *argv[16] = { "mono-service", lock };
+    int argc = 2;
+    snprintf(lock, sizeof lock, "-l:%s", lock_path(service->name));
+    while (*p && argc < 15)
+    {
+        char quote = *p == '"' ? *p++ : ' ';
+        argv[argc++] = p;
+        p += strcspn(p, quote == '"' ? "\"" : " ");
+        if (*p) *p++ = 0;
+        while (*p == ' ') p++;
+    }
+    pid_t child = fork();
+    if (child == 0)
+    {
+        for (int fd = 3; fd < 1024; fd++) close(fd);
+        setsid();
+        execvp(argv[0], argv);
+        _exit(127);
+    }
+    free(image);
+    /* mono-service puts the service in the background and returns at once. */
+    if (child > 0) waitpid(child, NULL, 0);
+    return await_state(service->name, SERVICE_RUNNING) ? 1 : fail(ERROR_SERVICE_REQUEST_TIMEOUT);
 }
 
 BOOL ControlService(sc_handle *service, uint32_t control, SERVICE_STATUS *status)
@@ -389,7 +439,10 @@ BOOL ControlService(sc_handle *service, uint32_t control, SERVICE_STATUS *status
     if (control != SERVICE_CONTROL_STOP) return fail(ERROR_INVALID_SERVICE_CONTROL);
     fill_status(service->name, status);
     if (status->dwCurrentState != SERVICE_RUNNING) return fail(ERROR_SERVICE_NOT_ACTIVE);
-    if (service_set(service->name, "State", "1") < 0) return fail(ERROR_ACCESS_DENIED);
+    char *pid = get_line(lock_path(service->name), "");
+    if (pid) kill(atoi(pid), SIGTERM);
+    free(pid);
+    await_state(service->name, SERVICE_STOPPED);
     fill_status(service->name, status);
     return 1;
 }

@@ -41,6 +41,7 @@ public class WindowsLogMonitor
         _isRunning = true;
         try
         {
+            var readTime = DateTime.UtcNow;
             var newLogs = LogNames.SelectMany(ReadEventLog)
                                    .OrderBy(l => l.Timestamp)
                                    .ToList();
@@ -48,8 +49,10 @@ public class WindowsLogMonitor
             var uploaded = newLogs.Count > 0 && await _api.WriteLogsBatchAsync(newLogs).ConfigureAwait(false);
             if (uploaded)
                 Log.Information("Uploaded {Count} Windows event log entries.", newLogs.Count);
+            else if (newLogs.Count > 0)
+                return; // not delivered: read them again next time
 
-            _lastReadTime = DateTime.UtcNow;
+            _lastReadTime = readTime;
             ConfigManager.WriteValue("Monitoring", "LastLogSyncUtc", _lastReadTime.ToString("o"));
         }
         catch (Exception ex)
