@@ -13,6 +13,7 @@ namespace ElraVel.Engine;
 public sealed class SessionAudit
 {
     private readonly List<(string Name, long Bytes)> _files = new List<(string Name, long Bytes)>();
+    private readonly List<string> _deleted = new List<string>();
 
     public string ViewerName { get; set; } = "";
 
@@ -34,14 +35,16 @@ public sealed class SessionAudit
 
     public int ClickCount { get; set; }
 
-    /// <summary>Files copied to this computer are what the person here should not miss.</summary>
-    public bool HasNotableEvents => _files.Count > 0;
+    /// <summary>Files copied to or deleted from this computer are what the person here should not miss.</summary>
+    public bool HasNotableEvents => _files.Count > 0 || _deleted.Count > 0;
 
     public void FileReceived(string name, long bytes)
     {
         _files.Add((name, bytes));
         BytesReceived += bytes;
     }
+
+    public void ItemDeleted(string name) => _deleted.Add(name);
 
     /// <summary>The lines of the window shown to the person at this computer when the session ends.</summary>
     public IReadOnlyList<string> Summarize()
@@ -64,12 +67,14 @@ public sealed class SessionAudit
                 break;
         }
 
-        if (_files.Count == 0)
-            return lines;
-
-        lines.Add(Strings.Get(_files.Count == 1 ? "Summary_File" : "Summary_Files", _files.Count, FormatSize(BytesReceived)));
+        if (_files.Count > 0)
+            lines.Add(Strings.Get(_files.Count == 1 ? "Summary_File" : "Summary_Files", _files.Count, FormatSize(BytesReceived)));
         foreach (var file in _files)
             lines.Add("    " + file.Name + " (" + FormatSize(file.Bytes) + ")");
+        if (_deleted.Count > 0)
+            lines.Add(Strings.Get(_deleted.Count == 1 ? "Summary_Deleted" : "Summary_DeletedMany", _deleted.Count));
+        foreach (var name in _deleted)
+            lines.Add("    " + name);
         return lines;
     }
 
@@ -89,6 +94,9 @@ public sealed class SessionAudit
         text.AppendLine("Files received: " + _files.Count.ToString(culture) + " (" + BytesReceived.ToString(culture) + " bytes)");
         foreach (var file in _files)
             text.AppendLine("  " + file.Name + " (" + file.Bytes.ToString(culture) + " bytes)");
+        text.AppendLine("Deleted: " + _deleted.Count.ToString(culture));
+        foreach (var name in _deleted)
+            text.AppendLine("  " + name);
         return text.ToString().TrimEnd();
     }
 

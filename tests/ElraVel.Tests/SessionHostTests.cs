@@ -54,14 +54,18 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
         }
 
         var input = InputLog().Length;
-        Send(writer, (byte)15, 0, 0, (int)(MouseAction.HasPosition | MouseAction.LeftDown), 0, 0);
+        var screen = Screen.PrimaryScreen.Bounds.Size;
+        Send(writer, (byte)15, screen.Width / 2, screen.Height / 4, (int)(MouseAction.HasPosition | MouseAction.LeftDown), 0, 0);
         writer.Write((byte)11); writer.Write((ushort)Keys.A); writer.Write((ushort)0); writer.Write((byte)0);
         Send(writer, (byte)9, "[tester]: hello");
         Send(writer, (byte)6, "note.txt", 5L, folder);
         Send(writer, (byte)7, "hello");
         Until(() => _chats.Count == 1 && File.Exists(Path.Combine(folder, "note.txt")));
-        Assert.Equal(new[] { "mouse x=0 y=0 data=0 flags=0xc003", "key vk=0x41 scan=0x0 flags=0x0" }, InputLog().Skip(input));
+        Assert.Equal(new[] { $"mouse x={screen.Width / 2 * 65535 / (screen.Width - 1)} y={screen.Height / 4 * 65535 / (screen.Height - 1)} data=0 flags=0xc003",
+            "key vk=0x41 scan=0x0 flags=0x0" }, InputLog().Skip(input));
         Assert.Equal("hello", File.ReadAllText(Path.Combine(folder, "note.txt")));
+        FrameProtocol.WriteFileAction(writer, FileAction.Delete, Path.Combine(folder, "note.txt"), "");
+        Until(() => !File.Exists(Path.Combine(folder, "note.txt")));
         Directory.Delete(folder, true);
 
         writer.BaseStream.Dispose();
@@ -71,6 +75,9 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
             audit.GetProperty("filesReceived").GetInt32(), audit.GetProperty("bytesReceived").GetInt32(),
             audit.GetProperty("keysInjected").GetInt32(), audit.GetProperty("clicksInjected").GetInt32(),
             audit.GetProperty("endReason").GetString()));
+        Assert.Contains("Deleted: 1" + Environment.NewLine + "  note.txt", audit.GetProperty("summary").GetString());
+        Until(() => Application.OpenForms.OfType<SessionSummaryForm>().Any(f => f.Controls["_body"].Text.EndsWith(
+            Strings.Get("Summary_Deleted", 1) + Environment.NewLine + "    note.txt")));
         Assert.Equal(snapshots + 1, int.Parse(_server.Sql("SELECT COUNT(*) FROM snapshots")));
         Assert.NotEqual(password, SupportIdentity.Password);
     }
@@ -112,12 +119,17 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
         client.Dispose();
     }
 
-    [Fact]
-    public void AChatOnlySessionCarriesChatAndNothingElse()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void AChatWithoutCredentialsIsPutToThePersonHereAndCarriesChatAlone(bool allow)
     {
         using var host = Host(null);
+        _allow = allow;
         var client = Direct();
-        var (_, writer) = Connect(SupportIdentity.Password, "", true, client);
+        var (reader, writer) = Connect("", "", true, client);
+        Assert.Equal(allow, reader != null);
+        if (!allow) return;
         var input = InputLog().Length;
 
         writer.Write((byte)11); writer.Write((ushort)Keys.A); writer.Write((ushort)0); writer.Write((byte)0);
@@ -127,6 +139,20 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
         Thread.Sleep(1000);
         Assert.Equal(input, InputLog().Length);
         Assert.Equal(0, client.Available);
+    }
+
+    [Fact]
+    public void AHostWhosePortIsHeldTakesItOnceItIsFree()
+    {
+        var holder = new TcpListener(IPAddress.Any, _port);
+        holder.Start();
+        using var host = new SessionHost((_, _) => { }, _port, (_, _) => true, null);
+        Assert.False(host.Start());
+        holder.Stop();
+
+        TcpClient client = null!;
+        Until(() => { try { client = Direct(); return true; } catch (SocketException) { return false; } });
+        Assert.NotNull(Connect(SupportIdentity.Password, "", false, client).Reader);
     }
 
     [Fact]

@@ -245,7 +245,10 @@ public sealed class IncomingSession
                 break;
             case 19: // file action
                 var (fileAction, path, argument) = FrameProtocol.ReadFileAction(reader);
-                if (control) Send(w => FrameProtocol.WriteFileActionResult(w, RemoteFileSystem.Apply(fileAction, path, argument)));
+                if (!control) break;
+                var result = RemoteFileSystem.Apply(fileAction, path, argument);
+                if (result.Ok && fileAction == FileAction.Delete) Audit.ItemDeleted(Path.GetFileName(path));
+                Send(w => FrameProtocol.WriteFileActionResult(w, result));
                 break;
             default:
                 throw new InvalidDataException($"unknown command {command}");

@@ -65,7 +65,10 @@ public sealed class SessionHost : IDisposable
     /// <summary>A chat line arrived: the viewer's address (for <see cref="OpenChat"/>) and the text.</summary>
     public event Action<string, string>? ChatMessageReceived;
 
-    /// <summary>False when this computer cannot take sessions: the port is taken, or there is no certificate.</summary>
+    /// <summary>
+    /// False when this computer cannot take sessions: the port is taken (the server then waits for
+    /// it), or there is no certificate.
+    /// </summary>
     public bool Start()
     {
         try
@@ -78,10 +81,8 @@ public sealed class SessionHost : IDisposable
             return false;
         }
         StartUiThread();
-        var server = new SessionServer(_port, Serve);
-        if (!server.Start()) return false;
-        Server = server;
-        return true;
+        Server = new SessionServer(_port, Serve);
+        return Server.Start();
     }
 
     /// <summary>Opens the chat with the viewer at <paramref name="address"/>, showing <paramref name="message"/> as theirs when given.</summary>
@@ -165,8 +166,10 @@ public sealed class SessionHost : IDisposable
         string password = ProtocolReader.ReadText(reader, 256, "password");
         string token = ProtocolReader.ReadText(reader, 4096, "session token");
 
-        string? viewer = Authenticate(user, password, token);
-        if (viewer != null && SecurityPolicy.RequireConsent
+        // A chat-only hello without credentials (a host card's Chat) is always put to the person here.
+        bool askedChat = chatOnly && password.Length == 0 && token.Length == 0;
+        string? viewer = askedChat ? user : Authenticate(user, password, token);
+        if (viewer != null && (SecurityPolicy.RequireConsent || askedChat)
             && !_askConsent(viewer, chatOnly ? "Chat" : "See and control this computer"))
         {
             Log.Information("The person here did not allow {Viewer} in.", viewer);

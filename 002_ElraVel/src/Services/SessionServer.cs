@@ -18,6 +18,7 @@ public sealed class SessionServer : IDisposable
 {
     public const int DefaultPort = 5600;
     private static readonly TimeSpan RelayRetryDelay = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan PortRetryDelay = TimeSpan.FromSeconds(3);
 
     private readonly Action<TcpClient, bool> _accepted;
     private readonly CancellationTokenSource _cts = new();
@@ -35,19 +36,44 @@ public sealed class SessionServer : IDisposable
     /// <summary>True while the port is held, so this computer can be reached.</summary>
     public bool IsListening { get; private set; }
 
-    /// <summary>False when the port is taken.</summary>
+    /// <summary>False when the port is taken; while another program holds it, it is tried again in the background.</summary>
     public bool Start()
     {
-        var listener = new TcpListener(IPAddress.Any, Port);
         try
         {
-            listener.Start();
+            Listen();
+            return true;
         }
         catch (SocketException ex)
         {
             Log.Error(ex, "Cannot listen for remote sessions on port {Port}.", Port);
+            if (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
+                _ = Task.Run(WaitForThePortAsync);
             return false;
         }
+    }
+
+    private async Task WaitForThePortAsync()
+    {
+        Log.Information("Waiting for port {Port} to be free.", Port);
+        while (!_cts.IsCancellationRequested)
+        {
+            try
+            {
+                await Task.Delay(PortRetryDelay, _cts.Token).ConfigureAwait(false);
+                Listen();
+                return;
+            }
+            catch (SocketException) { }
+            catch (OperationCanceledException) { return; }
+        }
+    }
+
+    /// <summary>Takes the port, then accepts connections and, with a relay configured, registers with it.</summary>
+    private void Listen()
+    {
+        var listener = new TcpListener(IPAddress.Any, Port);
+        listener.Start();
         _listener = listener;
         IsListening = true;
         Log.Information("Listening for remote sessions on port {Port}.", Port);
@@ -56,7 +82,6 @@ public sealed class SessionServer : IDisposable
         var relay = ConfigManager.ResolveRelaySettings();
         if (relay.IsConfigured)
             _ = Task.Run(() => RelayLoopAsync(relay, _cts.Token));
-        return true;
     }
 
     private async Task AcceptLoopAsync()
