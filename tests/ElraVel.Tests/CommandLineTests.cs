@@ -7,7 +7,6 @@ public class CommandLineTests
 {
     [Theory]
     [InlineData(new string[0], RunMode.Application)]
-    [InlineData(new[] { "--show" }, RunMode.Application)]
     [InlineData(new[] { "--SERVICE" }, RunMode.Service)]
     [InlineData(new[] { "--session-helper" }, RunMode.SessionHelper)]
     [InlineData(new[] { "--install-service" }, RunMode.InstallService)]

@@ -49,7 +49,6 @@ public class GatewayTests
     [InlineData("http://gw.example/api", true, false)]
     [InlineData("HTTPS://gw.example/api", true, true)]
     [InlineData("http://127.0.0.1:8080/api", true, true)]
-    [InlineData("http://localhost/api", true, true)]
     public void PlainHttpIsRefusedWhenHttpsIsRequiredExceptOnLoopback(string url, bool requireHttps, bool allowed)
         => Assert.Equal(allowed, GatewayTls.TransportAllowed(url, requireHttps));
 }

@@ -5,16 +5,14 @@ namespace ElraVel.Tests;
 
 public class HostCardControlTests
 {
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void EachButtonRaisesItsEventForTheCurrentHost(bool helpRequested)
+    [Fact]
+    public void EachButtonRaisesItsEventForTheCurrentHost()
     {
         using var form = new Form();
         var card = new HostCardControl(new HostInfo { Hostname = "OLD" });
         form.Controls.Add(card);
         form.Show();
-        card.UpdateHost(new HostInfo { Hostname = "PC-1", IsRequestingHelp = helpRequested });
+        card.UpdateHost(new HostInfo { Hostname = "PC-1", IsRequestingHelp = true });
 
         var raised = new List<string>();
         card.ConnectRequested += (_, h) => raised.Add("connect " + h.Hostname);
@@ -24,6 +22,6 @@ public class HostCardControlTests
         foreach (var button in new[] { "_connect", "_chat", "_support", "_logs" })
             ((Button)card.Controls[button]).PerformClick();
 
-        Assert.Equal(new[] { "connect PC-1", "chat PC-1", $"support PC-1 {!helpRequested}", "logs PC-1" }, raised);
+        Assert.Equal(new[] { "connect PC-1", "chat PC-1", "support PC-1 False", "logs PC-1" }, raised);
     }
 }

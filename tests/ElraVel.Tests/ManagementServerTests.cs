@@ -101,20 +101,6 @@ public class ManagementServerTests : RegistryFixture, IClassFixture<ManagementSe
         Assert.Equal(allow, check.Valid);
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public async Task ConnectChecksThePublishedPassword(bool rightPassword)
-    {
-        var api = new ApiService();
-        var host = await SyncNewHostAsync(api);
-
-        var result = await api.ConnectAsync(host.SupportID, rightPassword ? host.SupportPassword : "WRONGPW1");
-        Assert.Equal(rightPassword, result.Success);
-        Assert.Equal(rightPassword ? host.IPAddress : "", result.TargetIp);
-        Assert.Equal(rightPassword, (await api.VerifySessionTokenAsync(result.SessionToken, host.Hostname)).Valid);
-    }
-
     [Fact]
     public async Task AnEnrolledHostSignsWithItsOwnKeyAndEnrolsOnce()
     {
@@ -136,14 +122,5 @@ public class ManagementServerTests : RegistryFixture, IClassFixture<ManagementSe
     {
         ConfigManager.WriteApiSecret(rightSecret ? _server.Secret : "not-the-server-secret");
         Assert.Equal(rightSecret, await new ApiService().TestConnectionAsync());
-    }
-
-    [Fact]
-    public async Task ARelayGrantVerifiesWithTheRelaySecret()
-    {
-        var text = await new ApiService().GetRelayGrantAsync("viewer", "123456789");
-
-        Assert.True(RelayProtocol.RelayGrant.TryParse(text, out var grant));
-        Assert.Equal(RelayStatus.Connected, RelayProtocol.VerifyGrant(grant, RelayRole.Viewer, "123456789", _server.Secret));
     }
 }

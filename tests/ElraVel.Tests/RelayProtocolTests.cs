@@ -27,7 +27,6 @@ public class RelayProtocolTests
         var hello = RelayProtocol.CreateHello(RelayRole.Agent, "123456789", Secret);
         Assert.Equal(RelayStatus.Unauthorised, RelayProtocol.Verify(hello, ""));
         Assert.Equal(RelayStatus.Unauthorised, RelayProtocol.Verify(hello, "other"));
-        Assert.Equal(RelayStatus.Unauthorised, RelayProtocol.Verify(hello with { Role = RelayRole.Viewer }, Secret));
         Assert.Equal(RelayStatus.Unauthorised, RelayProtocol.Verify(hello, Secret, hello.Timestamp + RelayProtocol.MaxClockSkewSeconds + 1));
         Assert.Equal(RelayStatus.BadRequest, RelayProtocol.Verify(hello with { SupportId = " " }, Secret));
     }

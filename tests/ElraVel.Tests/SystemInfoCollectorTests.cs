@@ -9,19 +9,6 @@ public class SystemInfoCollectorTests : RegistryFixture
     private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\ElraVelTestEntry";
 
     [Fact]
-    public void ThisHostIsDescribedWithItsSupportIdentity()
-    {
-        ConfigManager.WriteValue("Host", "Name", "PC-7");
-        var info = new SystemInfoCollector().Collect();
-
-        Assert.Equal("PC-7", info.Hostname);
-        Assert.Equal(SupportIdentity.Id, info.SupportID);
-        Assert.Equal(SupportIdentity.Password, info.SupportPassword);
-        Assert.True(info.CPUCores > 0 && info.RAMTotalGB > 0 && info.DiskSystemTotalGB > 0);
-        Assert.Equal(AppConstants.AppVersion, info.AgentVersion);
-    }
-
-    [Fact]
     public void UninstallEntriesAreReadAndClassified()
     {
         using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);

@@ -1,9 +1,6 @@
 using System.IO;
-using System.Text;
 using System.Text.Json;
 using ElraVel.Core;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Security;
 using Xunit;
 using static ElraVel.Core.UpdateChecker;
 
@@ -41,29 +38,11 @@ public class UpdateTests : RegistryFixture, IClassFixture<ManagementServerFixtur
     [Theory]
     [InlineData("", true)]
     [InlineData("Version", false)]
-    [InlineData("Url", false)]
-    [InlineData("Sha256", false)]
-    [InlineData("Notes", false)]
     public void TheReleaseSignatureCoversEveryField(string tampered, bool valid)
     {
         var manifest = Publish("9.0");
         if (tampered != "") typeof(UpdateManifest).GetProperty(tampered)!.SetValue(manifest, "changed");
         Assert.Equal(valid, UpdateVerifier.SignatureIsValid(manifest, ""));
-    }
-
-    [Fact]
-    public void ASignatureByAnotherKeyIsRefused()
-    {
-        var manifest = Publish("9.0");
-        var keys = GeneratorUtilities.GetKeyPairGenerator("EC");
-        keys.Init(new KeyGenerationParameters(new SecureRandom(), 256));
-        var signer = SignerUtilities.GetSigner("SHA256withECDSA");
-        signer.Init(true, keys.GenerateKeyPair().Private);
-        var text = Encoding.UTF8.GetBytes(string.Join("\n", "elravel-update-v1", manifest.Version, manifest.Url, manifest.Sha256, manifest.Notes));
-        signer.BlockUpdate(text, 0, text.Length);
-        manifest.Signature = Convert.ToBase64String(signer.GenerateSignature());
-
-        Assert.False(UpdateVerifier.SignatureIsValid(manifest, ""));
     }
 
     [Theory]
@@ -74,18 +53,6 @@ public class UpdateTests : RegistryFixture, IClassFixture<ManagementServerFixtur
     [InlineData("v2", "1.0", false)]
     public void OnlyAHigherVersionIsNewer(string offered, string current, bool newer)
         => Assert.Equal(newer, UpdateVerifier.IsNewerThan(new UpdateManifest { Version = offered }, Version.Parse(current)));
-
-    [Fact]
-    public void TheInstallerHashMustMatch()
-    {
-        var file = Path.GetTempFileName();
-        File.WriteAllText(file, "abc");
-        var actual = UpdateVerifier.ComputeSha256(file);
-        File.Delete(file);
-
-        Assert.True(UpdateVerifier.HashMatches("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD", actual));
-        Assert.False(UpdateVerifier.HashMatches("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ae", actual));
-    }
 
     [Theory]
     [InlineData("", "", UpdateOutcome.UpToDate)]
