@@ -119,6 +119,20 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
         client.Dispose();
     }
 
+    [Fact]
+    public async Task ThePersonHereLetsTheViewerInWithThePromptsAllow()
+    {
+        SecurityPolicy.WriteFlag("RequireConsent", true);
+        using var host = new SessionHost((_, _) => { }, _port, null, null);
+        Assert.True(host.Start());
+        var connecting = Task.Run(() => Connect(SupportIdentity.Password, "", false, Direct()));
+
+        IncomingRequestForm? prompt = null;
+        Until(() => (prompt = Application.OpenForms.OfType<IncomingRequestForm>().FirstOrDefault()) != null);
+        prompt!.BeginInvoke(new Action(() => ((Button)prompt.Controls.Find("_allow", true)[0]).PerformClick()));
+        Assert.NotNull((await connecting).Reader);
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
