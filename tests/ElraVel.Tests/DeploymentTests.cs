@@ -10,7 +10,8 @@ namespace ElraVel.Tests;
 
 /// <summary>
 /// The server deployment wizard's services: host-key trust against a local sshd with a fresh key,
-/// the PHP settings files they write, and how they name and fill the server folder.
+/// the PHP settings files they write, how they name and fill the server folder, and a Windows share
+/// deployment through the mpr stand-in.
 /// </summary>
 public class DeploymentTests : RegistryFixture
 {
@@ -90,6 +91,39 @@ public class DeploymentTests : RegistryFixture
         Assert.Equal(new[] { "127.0.0.1", "9", odd + "u", odd + "p", odd + "d", odd + "s", odd + "t" },
             Run("php", $"{dir}/read.php").Split('\n'));
         Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task AWindowsShareDeployCopiesTheServerAndWritesItsSettings()
+    {
+        // A server of the mpr stand-in: its drive C: with DesktopServer, and its administrator.
+        const string ip = "127.0.0.9";
+        var state = TempFolder();
+        var saved = Environment.GetEnvironmentVariable("ELRAVEL_WIN32_STATE");
+        Environment.SetEnvironmentVariable("ELRAVEL_WIN32_STATE", state);
+        var desktopServer = Directory.CreateDirectory(Path.Combine(state, "shares", ip, "c$", "DesktopServer", "www")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(desktopServer, "DesktopServerManager.exe"), "");
+        File.WriteAllText(Path.Combine(state, "shares", ip, "admins"), "Administrator\tadmin-pw1\n");
+        try
+        {
+            // Without the database import, whose install.php call goes to http://<ip>/ on port 80.
+            var request = new WindowsShareDeployService.DeployRequest
+                { ServerIp = ip, AdminPassword = "admin-pw1", MysqlUser = "root", MysqlPassword = "", ImportDatabase = false };
+            var result = await new WindowsShareDeployService().DeployAsync(request);
+
+            var site = Path.Combine(desktopServer, "www", "elravel");
+            var bundled = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PHP_Server");
+            Assert.Equal((true, "Server deployed successfully.", $"http://{ip}/elravel"), (result.Success, result.Message, result.ApiUrl));
+            Assert.All(Directory.GetFiles(bundled, "*", SearchOption.AllDirectories), file => Assert.True(File.Exists(site + file.Substring(bundled.Length))));
+            Assert.Equal(WindowsShareDeployService.BuildAgentSecretPhp(result.ApiSecret!), File.ReadAllText(Path.Combine(site, "api", "agent_secret.php")));
+            Assert.Equal(WindowsShareDeployService.BuildDbConfigPhp("localhost", 3306, "root", "", "elravel_db"), File.ReadAllText(Path.Combine(site, "api", "db.php")));
+            Assert.False(Directory.Exists("/" + ip));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ELRAVEL_WIN32_STATE", saved);
+            Run("rm", $"-rf /{ip} {state}");
+        }
     }
 
     private static object? Call(Type service, string method, params object?[] arguments) =>
