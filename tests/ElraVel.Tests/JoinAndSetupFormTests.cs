@@ -1,5 +1,6 @@
 using ElraVel.Core;
 using Xunit;
+using static ElraVel.Tests.FormPump;
 
 namespace ElraVel.Tests;
 
@@ -9,32 +10,6 @@ public class JoinAndSetupFormTests : RegistryFixture, IClassFixture<ManagementSe
     private readonly ManagementServerFixture _server;
 
     public JoinAndSetupFormTests(ManagementServerFixture server) => _server = server;
-
-    private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true)[0];
-
-    /// <summary>Runs this thread's window messages, and with them the form's awaited continuations, until done.</summary>
-    private static void PumpUntil(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        Assert.True(done());
-    }
-
-    /// <summary>Brings the form's awaited continuations back to this thread (see RemoteSupportFormTests).</summary>
-    private sealed class FormContext(Control form) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object state) => form.BeginInvoke(d, state);
-    }
-
-    private static T Open<T>(T form) where T : Form
-    {
-        form.Show();
-        SynchronizationContext.SetSynchronizationContext(new FormContext(form));
-        return form;
-    }
 
     [Fact]
     public void AJoinCodeSavesTheServerAndEnrolsThisComputer()

@@ -1,6 +1,7 @@
 using System.Reflection;
 using ElraVel.Core;
 using Xunit;
+using static ElraVel.Tests.FormPump;
 
 namespace ElraVel.Tests;
 
@@ -36,33 +37,9 @@ public class RemoteSupportFormTests : RegistryFixture, IClassFixture<ManagementS
     private static object Field(RemoteViewerForm viewer, string name)
         => typeof(RemoteViewerForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(viewer);
 
-    private static T Find<T>(Control form, string name) where T : Control => (T)form.Controls.Find(name, true)[0];
-
-    /// <summary>Runs this thread's window messages, and with them the form's awaited continuations, until done.</summary>
-    private static void PumpUntil(Func<bool> done)
-    {
-        for (var i = 0; i < 300 && !done(); i++)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        Assert.True(done());
-    }
-
-    /// <summary>
-    /// Brings the form's awaited continuations back to this thread. Mono's WindowsFormsSynchronizationContext
-    /// sends them to whichever thread first made one, which under xunit may be another test's.
-    /// </summary>
-    private sealed class FormContext(Control form) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object state) => form.BeginInvoke(d, state);
-    }
-
     private static RemoteSupportForm Connect(string id, string password)
     {
-        var form = new RemoteSupportForm(null);
-        form.Show();
-        SynchronizationContext.SetSynchronizationContext(new FormContext(form));
+        var form = Open(new RemoteSupportForm(null));
         Find<TextBox>(form, "_partnerId").Text = SupportIdentity.FormatId(id);
         Find<TextBox>(form, "_password").Text = password;
         var connect = Find<Button>(form, "_connect");

@@ -244,7 +244,7 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
 
     private JsonElement LastAudit() => JsonDocument.Parse(_server.Sql("SELECT audit FROM session_audits ORDER BY id DESC LIMIT 1")).RootElement;
 
-    private static string[] InputLog()
+    internal static string[] InputLog()
     {
         var state = Environment.GetEnvironmentVariable("ELRAVEL_WIN32_STATE");
         var log = Path.Combine(string.IsNullOrEmpty(state) ? Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".elravel-win32") : state, "input.log");
@@ -258,7 +258,7 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
         Assert.True(met);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

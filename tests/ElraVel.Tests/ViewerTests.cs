@@ -1,17 +1,16 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using ElraVel.Core;
 using ElraVel.Services;
 using Xunit;
+using static ElraVel.Tests.FormPump;
 
 namespace ElraVel.Tests;
 
 /// <summary>The remote viewer window against the agent's session host, over loopback, with the gateway stand-in.</summary>
 public class ViewerTests : RegistryFixture, IClassFixture<ManagementServerFixture>
 {
-    private readonly int _port = FreePort();
+    private readonly int _port = SessionHostTests.FreePort();
 
     public ViewerTests(ManagementServerFixture server)
     {
@@ -27,8 +26,7 @@ public class ViewerTests : RegistryFixture, IClassFixture<ManagementServerFixtur
         Assert.True(host.Start());
         var viewer = new RemoteViewerForm("127.0.0.1", _port);
         viewer.SetSupportPassword(SupportIdentity.Password);
-        viewer.Show();
-        SynchronizationContext.SetSynchronizationContext(new FormContext(viewer));
+        Open(viewer);
         var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         var file = Path.GetTempFileName();
         try
@@ -42,11 +40,11 @@ public class ViewerTests : RegistryFixture, IClassFixture<ManagementServerFixtur
             var at = new Point(picture.X + picture.Width / 3, picture.Y + picture.Height * 2 / 3);
             int x = (at.X - picture.X) * screen.Width / picture.Width * 65535 / (screen.Width - 1);
             int y = (at.Y - picture.Y) * screen.Height / picture.Height * 65535 / (screen.Height - 1);
-            var input = InputLog().Length;
+            var input = SessionHostTests.InputLog().Length;
             foreach (var handler in new[] { "OnMouseDown", "OnMouseUp" })
                 typeof(Control).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)!
                     .Invoke(canvas, new object[] { new MouseEventArgs(MouseButtons.Left, 1, at.X, at.Y, 0) });
-            string[] Clicks() => InputLog().Skip(input).Where(line => !line.EndsWith("flags=0xc001")).ToArray(); // moves left out
+            string[] Clicks() => SessionHostTests.InputLog().Skip(input).Where(line => !line.EndsWith("flags=0xc001")).ToArray(); // moves left out
             PumpUntil(() => Clicks().Length == 2);
             Assert.Equal(new[] { $"mouse x={x} y={y} data=0 flags=0xc003", $"mouse x={x} y={y} data=0 flags=0xc005" }, Clicks());
 
@@ -54,7 +52,7 @@ public class ViewerTests : RegistryFixture, IClassFixture<ManagementServerFixtur
             typeof(RemoteViewerForm).GetMethod("SetUploadFolder", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewer, new object[] { folder });
             typeof(RemoteViewerForm).GetMethod("SendFiles", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewer, new object[] { new[] { file } });
             var arrived = Path.Combine(folder, Path.GetFileName(file));
-            PumpUntil(() => File.Exists(arrived) && Content(arrived) == "hello");
+            PumpUntil(() => Content(arrived) == "hello");
         }
         finally
         {
@@ -64,43 +62,9 @@ public class ViewerTests : RegistryFixture, IClassFixture<ManagementServerFixtur
         }
     }
 
-    /// <summary>Runs this thread's window messages, and with them the form's awaited continuations, until done.</summary>
-    private static void PumpUntil(Func<bool> done)
-    {
-        for (var i = 0; i < 500 && !done(); i++)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        Assert.True(done());
-    }
-
-    /// <summary>Brings the form's awaited continuations back to this thread (Mono's WindowsFormsSynchronizationContext may not).</summary>
-    private sealed class FormContext(Control form) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object state) => form.BeginInvoke(d, state);
-    }
-
-    /// <summary>The file's text, read beside the host still writing it.</summary>
+    /// <summary>The file's text once the host has let go of it.</summary>
     private static string Content(string path)
     {
-        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
-        return reader.ReadToEnd();
-    }
-
-    private static string[] InputLog()
-    {
-        var state = Environment.GetEnvironmentVariable("ELRAVEL_WIN32_STATE");
-        var log = Path.Combine(string.IsNullOrEmpty(state) ? Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".elravel-win32") : state, "input.log");
-        return File.Exists(log) ? File.ReadAllLines(log) : Array.Empty<string>();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        try { return File.ReadAllText(path); } catch (IOException) { return ""; }
     }
 }

@@ -27,7 +27,7 @@ public sealed class AgentService : ServiceBase
 
         _sessions = new SessionHost((title, message) => Log.Information("{Title}: {Message}", title, message));
         if (!_sessions.Start())
-            Log.Error("Could not start the remote session listener, so this computer cannot be reached.");
+            Log.Error("Could not start the remote session listener, so this computer cannot be reached for now.");
 
         var monitor = new WindowsLogMonitor();
         _logPoll = new System.Threading.Timer(_ => _ = monitor.PollLogsAsync(), null, TimeSpan.Zero, LogPollInterval);

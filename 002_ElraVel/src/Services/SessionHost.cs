@@ -325,7 +325,11 @@ public sealed class SessionHost : IDisposable
         }
     }
 
-    /// <summary>Stops listening and ends the sessions, waiting a little for their audits to go out.</summary>
+    /// <summary>
+    /// Stops listening and ends the sessions, waiting a little for their audits to go out, then closes
+    /// the session windows. Their thread is left to end with the process: under Mono, ending its
+    /// message loop ends the application's own.
+    /// </summary>
     public void Dispose()
     {
         Server?.Dispose();
@@ -334,6 +338,10 @@ public sealed class SessionHost : IDisposable
         lock (_sessions) open = _sessions.ToArray();
         foreach (var session in open) session.End(SessionEndReason.Disconnected);
         for (int i = 0; i < 50 && HasActiveSession; i++) Thread.Sleep(100);
-        OnUi(Application.ExitThread);
+        OnUi(() =>
+        {
+            Application.OpenForms.Cast<Form>().Where(form => !form.InvokeRequired).ToList().ForEach(form => form.Close());
+            _ui!.Dispose();
+        });
     }
 }

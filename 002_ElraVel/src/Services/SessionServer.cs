@@ -47,15 +47,15 @@ public sealed class SessionServer : IDisposable
         catch (SocketException ex)
         {
             Log.Error(ex, "Cannot listen for remote sessions on port {Port}.", Port);
-            if (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
-                _ = Task.Run(WaitForThePortAsync);
+            if (ex.SocketErrorCode != SocketError.AddressAlreadyInUse) return false;
+            Log.Information("Waiting for port {Port} to be free.", Port);
+            _ = Task.Run(WaitForThePortAsync);
             return false;
         }
     }
 
     private async Task WaitForThePortAsync()
     {
-        Log.Information("Waiting for port {Port} to be free.", Port);
         while (!_cts.IsCancellationRequested)
         {
             try
