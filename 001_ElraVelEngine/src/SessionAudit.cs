@@ -72,7 +72,7 @@ public sealed class SessionAudit
         foreach (var file in _files)
             lines.Add("    " + file.Name + " (" + FormatSize(file.Bytes) + ")");
         if (_deleted.Count > 0)
-            lines.Add(Strings.Get(_deleted.Count == 1 ? "Summary_Deleted" : "Summary_DeletedMany", _deleted.Count));
+            lines.Add(Strings.Get(_deleted.Count == 1 ? "Summary_DeletedItem" : "Summary_DeletedItems", _deleted.Count));
         foreach (var name in _deleted)
             lines.Add("    " + name);
         return lines;

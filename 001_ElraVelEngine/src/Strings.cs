@@ -51,8 +51,8 @@ public static class Strings
         ["Summary_Error"] = "It ended because of an error.",
         ["Summary_File"] = "{0} file ({1}) was copied to this computer:",
         ["Summary_Files"] = "{0} files ({1}) were copied to this computer:",
-        ["Summary_Deleted"] = "{0} item was deleted from this computer:",
-        ["Summary_DeletedMany"] = "{0} items were deleted from this computer:",
+        ["Summary_DeletedItem"] = "{0} item was deleted from this computer:",
+        ["Summary_DeletedItems"] = "{0} items were deleted from this computer:",
     };
 
     public static string Get(string key, params object[] args)

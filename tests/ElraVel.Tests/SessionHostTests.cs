@@ -77,7 +77,7 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
             audit.GetProperty("endReason").GetString()));
         Assert.Contains("Deleted: 1" + Environment.NewLine + "  note.txt", audit.GetProperty("summary").GetString());
         Until(() => Application.OpenForms.OfType<SessionSummaryForm>().Any(f => f.Controls["_body"].Text.EndsWith(
-            Strings.Get("Summary_Deleted", 1) + Environment.NewLine + "    note.txt")));
+            Strings.Get("Summary_DeletedItem", 1) + Environment.NewLine + "    note.txt")));
         Assert.Equal(snapshots + 1, int.Parse(_server.Sql("SELECT COUNT(*) FROM snapshots")));
         Assert.NotEqual(password, SupportIdentity.Password);
     }

@@ -64,7 +64,7 @@ public sealed class SessionServer : IDisposable
                 Listen();
                 return;
             }
-            catch (SocketException) { }
+            catch (SocketException) { } // still held: try again after the pause
             catch (OperationCanceledException) { return; }
         }
     }
