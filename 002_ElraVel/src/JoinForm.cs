@@ -199,6 +199,7 @@ namespace ElraVel
         {
             _btnConnect.Enabled = !busy;
             _btnAdvanced.Enabled = !busy;
+            _btnCancel.Enabled = !busy;
             _txtCode.ReadOnly = busy;
             UseWaitCursor = busy;
             _btnConnect.BackColor = busy ? ModernUi.Border : ModernUi.Ink;

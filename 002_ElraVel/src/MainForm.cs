@@ -139,6 +139,8 @@ namespace ElraVel
 
         private bool IsSessionInProgress()
         {
+            // The update check asks from a pool thread; the viewers are kept on this one.
+            if (InvokeRequired) return (bool)Invoke(new Func<bool>(IsSessionInProgress));
             var host = _sessionHost;
             if (host != null && host.HasActiveSession)
             {
@@ -517,6 +519,7 @@ namespace ElraVel
                 _accessRequests?.Dispose();
                 _sessionHost?.Dispose();
                 _syncService?.Stop();
+                _trayIcon?.Dispose();
             }
             base.OnFormClosing(e);
         }
@@ -542,7 +545,7 @@ namespace ElraVel
         private void TopBar_Paint(object? sender, PaintEventArgs e)
         {
             if (_topBar is not null)
-                e.Graphics.DrawLine(new Pen(ModernUi.Border), 0, _topBar.Height - 1, _topBar.Width, _topBar.Height - 1);
+                using (var pen = new Pen(ModernUi.Border)) e.Graphics.DrawLine(pen, 0, _topBar.Height - 1, _topBar.Width, _topBar.Height - 1);
         }
 
         private void VpnWarningPanel_Paint(object? sender, PaintEventArgs e)
@@ -846,7 +849,7 @@ namespace ElraVel
                         CreateNoWindow = true
                     };
                     
-                    var p = Process.Start(psi);
+                    using var p = Process.Start(psi);
                     if (p == null) return;
                     
                     string output = p.StandardOutput.ReadToEnd();
@@ -865,7 +868,7 @@ namespace ElraVel
 
                         try
                         {
-                            Process.Start(logicPsi);
+                            Process.Start(logicPsi)?.Dispose();
                         }
                         catch (System.ComponentModel.Win32Exception)
                         {

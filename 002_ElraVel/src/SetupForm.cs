@@ -207,10 +207,12 @@ public partial class SetupForm : Form
 
         var (presented, subject, issuer, trusted, error) = LookAtServer(url);
         // A server that cannot be reached right now does not block saving; nothing is
-        // accepted from a machine that was never able to say what it is.
+        // accepted from a machine that was never able to say what it is, and the certificate
+        // already confirmed stays.
         if (error.Length > 0)
         {
             Log.Warning("Could not read {Host}'s certificate while saving setup: {Error}", url.Host, error);
+            thumbprint = ConfigManager.ApiCertThumbprint;
             return true;
         }
 

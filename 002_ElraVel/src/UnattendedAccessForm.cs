@@ -213,7 +213,7 @@ public sealed class UnattendedAccessForm : Form
                 UseShellExecute = true,
                 Verb = "runas",
             };
-            Process.Start(startInfo)?.WaitForExit(60_000);
+            using (var setup = Process.Start(startInfo)) setup?.WaitForExit(60_000);
             UpdateState();
         }
         catch (Win32Exception)
@@ -227,7 +227,7 @@ public sealed class UnattendedAccessForm : Form
         }
     }
 
-    private void Elevate()
+    private async void Elevate()
     {
         try
         {
@@ -238,7 +238,8 @@ public sealed class UnattendedAccessForm : Form
                 UseShellExecute = true,
                 Verb = "runas",
             };
-            Process.Start(startInfo)?.WaitForExit();
+            using var elevated = Process.Start(startInfo);
+            if (elevated != null) await Task.Run(() => elevated.WaitForExit());
             UpdateState();
         }
         catch (Win32Exception)

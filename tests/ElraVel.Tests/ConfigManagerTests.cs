@@ -43,12 +43,14 @@ public class ConfigManagerTests : RegistryFixture
         SetUserValue("Host:Name", "ALREADY-USER");
         MachineStore.Write("Host:Name", "MACHINE");
         SetUserValue("Viewer:Quality", "50");
+        SetUserValue("Setup:ApiSecret", "ENC:legacy");
         CredentialVault.Save(ConfigManager.ApiSecretTarget, "staged-secret");
 
         Assert.Equal(2, ConfigManager.MigrateUserConfigToMachine());
         Assert.Equal("https://user.example/site", MachineStore.Read("Setup:ApiUrl"));
         Assert.Equal("MACHINE", ConfigManager.ThisHostName());
         Assert.Null(MachineStore.Read("Viewer:Quality"));
+        Assert.Null(MachineStore.Read("Setup:ApiSecret"));
         Assert.Equal("staged-secret", MachineStore.ReadSecret("ApiSecret"));
     }
 

@@ -57,5 +57,11 @@ public class JoinAndSetupFormTests : RegistryFixture, IClassFixture<ManagementSe
         test.PerformClick();
         PumpUntil(() => test.Enabled);
         Assert.Equal("Connection successful.", Find<Label>(again, "_lblStatus").Text);
+
+        // Saved while the https server cannot be reached, the certificate confirmed before stays.
+        ConfigManager.SetApiCertThumbprint("AB12");
+        Find<TextBox>(again, "_txtApiUrl").Text = "https://127.0.0.1:1/elravel";
+        Find<Button>(again, "_btnSave").PerformClick();
+        Assert.Equal(("https://127.0.0.1:1/elravel", "AB12"), (ConfigManager.ReadValue("Setup", "ApiUrl"), ConfigManager.ApiCertThumbprint));
     }
 }

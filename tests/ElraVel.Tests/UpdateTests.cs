@@ -70,6 +70,8 @@ public class UpdateTests : RegistryFixture, IClassFixture<ManagementServerFixtur
             File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("Fixes printing.", "Fixes printing!"));
         }
 
+        var downloads = Directory.GetDirectories(Path.GetTempPath(), "ElraVelUpdate_*").Length;
         Assert.Equal(outcome, await CheckAndPerformUpdateAsync(new ApiService(), confirm: _ => false));
+        Assert.Equal(downloads, Directory.GetDirectories(Path.GetTempPath(), "ElraVelUpdate_*").Length);
     }
 }

@@ -116,6 +116,9 @@ namespace ElraVel.Core
                         // The section is the text before the first ':' of the value name. A name
                         // with no colon is checked whole.
                         if (!IsMachineScope(name.Split(':')[0])) continue;
+                        // A legacy API secret is not a plain setting: ReadApiSecret moves it into
+                        // the machine secret store.
+                        if (name == "Setup:" + MachineSecretName) continue;
                         // Values already in the machine store are kept. The per-user copy is not
                         // deleted, but ReadValue will prefer the machine copy from now on.
                         if (MachineStore.Read(name) != null) continue;

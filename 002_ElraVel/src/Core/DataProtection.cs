@@ -29,7 +29,7 @@ namespace ElraVel.Core
             catch (Exception ex)
             {
                 Log.Error(ex, "Encryption failed.");
-                return plainText;
+                return string.Empty;
             }
         }
 

@@ -72,12 +72,14 @@ public static class UpdateChecker
             {
                 // The caller is expected to retry once the session is idle.
                 Log.Information("Update {Version} is ready but a remote session is active; deferring.", manifest.Version);
+                TryDeleteParent(installer);
                 return UpdateOutcome.Deferred;
             }
 
             if (confirm is not null && !confirm(manifest))
             {
                 Log.Information("User postponed update {Version}.", manifest.Version);
+                TryDeleteParent(installer);
                 return UpdateOutcome.DeclinedByUser;
             }
 
