@@ -88,13 +88,14 @@ public class CommandLineModeTests : RegistryFixture, IClassFixture<ManagementSer
     [Fact]
     public async Task AnErrorEventIsForwardedOnce()
     {
-        ConfigManager.WriteValue("Setup", "ApiUrl", _server.Url);
+        ConfigManager.WriteValue("Setup", "ApiUrl", "http://127.0.0.1:1"); // not reached at first
         ConfigManager.WriteApiSecret(_server.Secret);
         var id = Guid.NewGuid().ToString("N");
-        var monitor = new WindowsLogMonitor(new ApiService());
         EventLog.WriteEntry("ElraVelTest", "Disk failed " + id, EventLogEntryType.Error);
         EventLog.WriteEntry("ElraVelTest", "Disk fine " + id, EventLogEntryType.Information);
-        await monitor.PollLogsAsync();
+        await new WindowsLogMonitor(new ApiService()).PollLogsAsync();
+        ConfigManager.WriteValue("Setup", "ApiUrl", _server.Url);
+        await new WindowsLogMonitor(new ApiService()).PollLogsAsync();
         await new WindowsLogMonitor(new ApiService()).PollLogsAsync();
         Assert.Equal("WIN-ERR [Application] ElraVelTest: Disk failed " + id,
             _server.Sql($"SELECT CONCAT(level, ' ', message) FROM logs WHERE message LIKE '%{id}'"));

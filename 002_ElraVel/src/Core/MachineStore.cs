@@ -137,7 +137,8 @@ public static class MachineStore {
             }
             key.SetAccessControl(acl);
         }
-        catch (Exception ex) {
+        // Refused rights reach WriteSecret, which then stores nothing and reports the failure.
+        catch (Exception ex) when (ex is not UnauthorizedAccessException and not System.Security.SecurityException) {
             Serilog.Log.Error(ex, "Could not restrict permissions on the machine secret store. " +
                               "Treat the stored secret as readable by every account on this machine.");
         }
