@@ -18,7 +18,7 @@ if (!defined('DA_INSTALL_TOKEN') || !hash_equals(DA_INSTALL_TOKEN, (string)$toke
 $host = $in['host'] ?? $in['mysql_host'];
 $port = (int)($in['port'] ?? $in['mysql_port']);
 $user = $in['user'] ?? $in['mysql_user'];
-$pass = $in['pass0'] ?? $in['mysql_password'];
+$pass = $in['pass'] ?? $in['mysql_password'];
 $db = $in['db'] ?? $in['database_name'];
 $adminUser = $in['admin_user'] ?? $in['first_admin_user'];
 $adminPass = $in['admin_pass'] ?? $in['first_admin_password'];

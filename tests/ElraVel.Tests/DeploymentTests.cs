@@ -104,11 +104,16 @@ public class DeploymentTests : RegistryFixture
         var desktopServer = Directory.CreateDirectory(Path.Combine(state, "shares", ip, "c$", "DesktopServer", "www")).Parent!.FullName;
         File.WriteAllText(Path.Combine(desktopServer, "DesktopServerManager.exe"), "");
         File.WriteAllText(Path.Combine(state, "shares", ip, "admins"), "Administrator\tadmin-pw1\n");
+        // Its web server (install.php is called at http://<ip>/) and a MySQL user with a password.
+        const string db = "elravel_deploy_test";
+        Run("sh", "-c \"service mariadb status >/dev/null || service mariadb start >/dev/null\"");
+        Run("mysql", $"-e \"CREATE OR REPLACE USER {db}@localhost IDENTIFIED BY 'db-pw1'; GRANT ALL ON {db}.* TO {db}@localhost\"");
+        using var php = Process.Start(new ProcessStartInfo("php", $"-S {ip}:80 -t {desktopServer}/www") { RedirectStandardError = true, UseShellExecute = false })!;
         try
         {
-            // Without the database import, whose install.php call goes to http://<ip>/ on port 80.
+            Assert.EndsWith("started", php.StandardError.ReadLine());
             var request = new WindowsShareDeployService.DeployRequest
-                { ServerIp = ip, AdminPassword = "admin-pw1", MysqlUser = "root", MysqlPassword = "", ImportDatabase = false };
+                { ServerIp = ip, AdminPassword = "admin-pw1", MysqlUser = db, MysqlPassword = "db-pw1", DatabaseName = db, FirstAdminPassword = "admin-pw1" };
             var result = await new WindowsShareDeployService().DeployAsync(request);
 
             var site = Path.Combine(desktopServer, "www", "elravel");
@@ -116,11 +121,14 @@ public class DeploymentTests : RegistryFixture
             Assert.Equal((true, "Server deployed successfully.", $"http://{ip}/elravel"), (result.Success, result.Message, result.ApiUrl));
             Assert.All(Directory.GetFiles(bundled, "*", SearchOption.AllDirectories), file => Assert.True(File.Exists(site + file.Substring(bundled.Length))));
             Assert.Equal(WindowsShareDeployService.BuildAgentSecretPhp(result.ApiSecret!), File.ReadAllText(Path.Combine(site, "api", "agent_secret.php")));
-            Assert.Equal(WindowsShareDeployService.BuildDbConfigPhp("localhost", 3306, "root", "", "elravel_db"), File.ReadAllText(Path.Combine(site, "api", "db.php")));
+            Assert.Equal(WindowsShareDeployService.BuildDbConfigPhp("localhost", 3306, db, "db-pw1", db), File.ReadAllText(Path.Combine(site, "api", "db.php")));
+            Assert.Equal("admin", Run("mysql", $"-N -e \"SELECT username FROM {db}.admins\""));
             Assert.False(Directory.Exists("/" + ip));
         }
         finally
         {
+            if (!php.HasExited) php.Kill();
+            Run("mysql", $"-e \"DROP DATABASE IF EXISTS {db}; DROP USER {db}@localhost\"");
             Environment.SetEnvironmentVariable("ELRAVEL_WIN32_STATE", saved);
             Run("rm", $"-rf /{ip} {state}");
         }

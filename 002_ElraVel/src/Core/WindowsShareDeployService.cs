@@ -373,7 +373,7 @@ public class WindowsShareDeployService
             host         = req.MysqlHost,
             port         = req.MysqlPort,
             user         = req.MysqlUser,
-            pass0        = req.MysqlPassword,
+            pass         = req.MysqlPassword,
             db           = req.DatabaseName,
             admin_user   = req.FirstAdminUser,
             admin_pass   = req.FirstAdminPassword,
