@@ -299,7 +299,7 @@ namespace ElraVel.Core {
                 } catch {
                     return (false, "Unexpected installer response: " + Truncate(respBody, 300));
                 }
-            } catch (Exception ex) {
+            } catch (Exception ex) when (!ct.IsCancellationRequested) {
                 return (false, $"Cannot reach {baseUrl}/install.php — make sure Apache/Nginx is running. ({ex.Message})");
             }
         }

@@ -387,7 +387,7 @@ public class WindowsShareDeployService
             resp = await http.PostAsync($"{baseUrl.TrimEnd('/')}/install.php", content, ct).ConfigureAwait(false);
             body = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             return (false, $"Cannot reach {baseUrl}/install.php — make sure Apache is running. ({ex.Message})");
         }
