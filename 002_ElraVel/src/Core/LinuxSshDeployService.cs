@@ -17,7 +17,7 @@ namespace ElraVel.Core {
     /// <summary>
     /// Deploys the bundled PHP API to a Linux web server over SSH/SFTP.
     /// Pure managed code (SSH.NET): it uploads files, writes config files,
-    /// and runs the installer over HTTP. No Windows service involved.
+    /// and runs the installer over HTTP through the SSH connection. No Windows service involved.
     /// </summary>
     public class LinuxSshDeployService {
         public class DeployRequest {
@@ -170,7 +170,10 @@ namespace ElraVel.Core {
                     // 5) Initialize DB via the installer.
                     if (req.ImportDatabase) {
                         Status("Running install.php (initialize MySQL & first admin) ...");
-                        var installResult = await CallInstallerAsync(apiUrl, req, installToken, ct).ConfigureAwait(false);
+                        using var tunnel = new ForwardedPortLocal("127.0.0.1", 0, "127.0.0.1", 80);
+                        ssh.AddForwardedPort(tunnel);
+                        tunnel.Start();
+                        var installResult = await CallInstallerAsync($"http://127.0.0.1:{tunnel.BoundPort}/{subFolder}", req, installToken, ct).ConfigureAwait(false);
                         if (!installResult.ok) {
                             return Fail(result, "Installer failed: " + installResult.message);
                         }
