@@ -373,7 +373,7 @@ public class WindowsShareDeployService
             host         = req.MysqlHost,
             port         = req.MysqlPort,
             user         = req.MysqlUser,
-            pass0        = req.MysqlPassword,
+            pass         = req.MysqlPassword,
             db           = req.DatabaseName,
             admin_user   = req.FirstAdminUser,
             admin_pass   = req.FirstAdminPassword,
@@ -387,7 +387,7 @@ public class WindowsShareDeployService
             resp = await http.PostAsync($"{baseUrl.TrimEnd('/')}/install.php", content, ct).ConfigureAwait(false);
             body = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             return (false, $"Cannot reach {baseUrl}/install.php — make sure Apache is running. ({ex.Message})");
         }
