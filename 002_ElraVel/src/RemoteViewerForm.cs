@@ -1488,9 +1488,8 @@ namespace ElraVel
         {
             base.OnKeyUp(e);
             if (!_isConnected || !_controlEnabled) return;
-            if (e.KeyCode == Keys.Tab) return; // sent by ProcessCmdKey
 
-            // Paired with OnKeyDown: a key that went down there must come up here.
+            // Paired with OnKeyDown (ProcessCmdKey for Tab): a key that went down there must come up here.
             if (_keysDown.Contains(e.KeyCode))
                 SendKey(e.KeyCode, up: true);
 

@@ -47,6 +47,11 @@ public class ViewerTests : RegistryFixture, IClassFixture<ManagementServerFixtur
             string[] Clicks() => SessionHostTests.InputLog().Skip(input).Where(line => !line.EndsWith("flags=0xc001")).ToArray(); // moves left out
             PumpUntil(() => Clicks().Length == 2);
             Assert.Equal(new[] { $"mouse x={x} y={y} data=0 flags=0xc003", $"mouse x={x} y={y} data=0 flags=0xc005" }, Clicks());
+            var tab = Message.Create(viewer.Handle, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero); // WM_KEYDOWN, then the release
+            Assert.True(viewer.PreProcessMessage(ref tab));
+            typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewer, new object[] { new KeyEventArgs(Keys.Tab) });
+            PumpUntil(() => Clicks().Length == 4);
+            Assert.Equal(new[] { "key vk=0x9 scan=0x0 flags=0x0", "key vk=0x9 scan=0x0 flags=0x2" }, Clicks().Skip(2));
 
             File.WriteAllText(file, "hello");
             typeof(RemoteViewerForm).GetMethod("SetUploadFolder", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewer, new object[] { folder });
