@@ -217,7 +217,15 @@ public sealed partial class RemoteFilesForm : Form
                 _walking = _pendingFolders.Dequeue();
                 // The destination has to exist before files are written into it, and a folder that
                 // holds nothing else still has to get made.
-                Directory.CreateDirectory(_walking.Value.into);
+                try { Directory.CreateDirectory(_walking.Value.into); }
+                catch (Exception ex)
+                {
+                    SetStatus("Cannot write to that folder: " + ex.Message, isError: true);
+                    _queue.Clear();
+                    _pendingFolders.Clear();
+                    _walking = null;
+                    return;
+                }
                 _session.RequestDirectory(_walking.Value.folder);
                 SetStatus("Reading " + _walking.Value.folder + "...");
                 return;

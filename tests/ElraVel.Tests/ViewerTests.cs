@@ -58,6 +58,10 @@ public class ViewerTests : RegistryFixture, IClassFixture<ManagementServerFixtur
             typeof(RemoteViewerForm).GetMethod("SendFiles", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewer, new object[] { new[] { file } });
             var arrived = Path.Combine(folder, Path.GetFileName(file));
             PumpUntil(() => Content(arrived) == "hello");
+            using var files = new RemoteFilesForm(viewer); // a folder copied down where a file has its name
+            typeof(RemoteFilesForm).GetMethod("Enqueue", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(files, new object[] { new ElraVel.Engine.RemoteEntry(Path.GetFileName(file), true, 0, default), "/", Path.GetTempPath() });
+            typeof(RemoteFilesForm).GetMethod("StartNext", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(files, null);
+            Assert.StartsWith("Cannot write to that folder: ", Find<Label>(files, "_status").Text);
         }
         finally
         {
