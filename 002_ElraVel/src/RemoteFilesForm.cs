@@ -202,12 +202,12 @@ public sealed partial class RemoteFilesForm : Form
     }
 
     /// <summary>
-    /// Starts the next copy if nothing is on the wire. Called when one finishes, when one is added,
-    /// and when a walked folder's listing has been queued.
+    /// Starts the next copy if nothing is on the wire and no folder's listing is awaited. Called when
+    /// one finishes, when one is added, and when a walked folder's listing has been queued.
     /// </summary>
     private void StartNext()
     {
-        if (_current is not null) return;
+        if (_current is not null || _walking is not null) return;
 
         if (_queue.Count == 0)
         {
