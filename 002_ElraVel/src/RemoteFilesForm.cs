@@ -253,6 +253,10 @@ public sealed partial class RemoteFilesForm : Form
         if (!_session.RequestFile(next.RemotePath, next.SaveAs, true))
         {
             SetStatus("Could not ask for " + next.Name + ".", isError: true);
+            _queue.Clear();
+            _pendingFolders.Clear();
+            _cancel.Enabled = false;
+            UpdateButtons();
             return;
         }
 
