@@ -1537,7 +1537,7 @@ namespace ElraVel
                 BitConverter.GetBytes((ushort)key).CopyTo(packet, 1);
                 BitConverter.GetBytes((ushort)0).CopyTo(packet, 3);
                 packet[5] = (byte)flags;
-                WritePacket(packet);
+                WriteInput(packet);
             }
             else
             {
@@ -1547,7 +1547,7 @@ namespace ElraVel
                 packet[1] = (byte)key;
                 packet[2] = 0; // Reserved
                 BitConverter.GetBytes((uint)(up ? 2 : 0)).CopyTo(packet, 3);
-                WritePacket(packet);
+                WriteInput(packet);
             }
         }
 
@@ -1578,7 +1578,7 @@ namespace ElraVel
             packet[0] = 12; // CMD_TEXT_INPUT
             BitConverter.GetBytes(bytes.Length).CopyTo(packet, 1);
             Array.Copy(bytes, 0, packet, 5, bytes.Length);
-            WritePacket(packet);
+            WriteInput(packet);
         }
 
         /// <summary>
@@ -1602,6 +1602,17 @@ namespace ElraVel
                 stream.Write(packet, 0, packet.Length);
                 stream.Flush();
             }
+        }
+
+        /// <summary>
+        /// Writes a key, text or mouse packet. A connection that has just dropped is left to the receive
+        /// loop to notice, rather than thrown out of the input handler (Mono's SslStream wraps the
+        /// failure in an AggregateException).
+        /// </summary>
+        private void WriteInput(byte[] packet)
+        {
+            try { WritePacket(packet); }
+            catch (Exception ex) when (ex is IOException or ObjectDisposedException or AggregateException) { }
         }
         
         /// <summary>
@@ -1887,7 +1898,7 @@ namespace ElraVel
                 BitConverter.GetBytes((int)action).CopyTo(rich, 9);
                 BitConverter.GetBytes(wheel).CopyTo(rich, 13);
                 BitConverter.GetBytes(horizontalWheel).CopyTo(rich, 17);
-                WritePacket(rich);
+                WriteInput(rich);
                 return;
             }
 
@@ -1898,7 +1909,7 @@ namespace ElraVel
                 moveFrame[0] = 1; // CMD_MOUSE_MOVE
                 BitConverter.GetBytes(absolute.Value.X).CopyTo(moveFrame, 1);
                 BitConverter.GetBytes(absolute.Value.Y).CopyTo(moveFrame, 1 + sizeof(int));
-                WritePacket(moveFrame);
+                WriteInput(moveFrame);
             }
 
             int legacyButtons = LegacyMouseFlags(action);
@@ -1907,7 +1918,7 @@ namespace ElraVel
                 var clickFrame = new byte[1 + sizeof(int)];
                 clickFrame[0] = 2; // CMD_MOUSE_BUTTON
                 BitConverter.GetBytes(legacyButtons).CopyTo(clickFrame, 1);
-                WritePacket(clickFrame);
+                WriteInput(clickFrame);
             }
         }
 
