@@ -971,6 +971,8 @@ namespace ElraVel
             _stream = null;
             try { _client?.Close(); } catch { }
             _client = null;
+            try { _incomingFetch?.Dispose(); } catch { } // the .part file stays, as the resume point
+            _incomingFetch = null;
         }
 
         /// <summary>
