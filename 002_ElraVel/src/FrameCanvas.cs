@@ -195,7 +195,8 @@ public sealed class FrameCanvas : Control
                 try
                 {
                     using var source = new MemoryStream(shapePng, writable: false);
-                    var shape = new Bitmap(source);
+                    using var decoded = new Bitmap(source);
+                    var shape = new Bitmap(decoded); // a copy: a bitmap read from a stream needs the stream while it lives
                     _cursorShape?.Dispose();
                     _cursorShape = shape;
                     _cursorHotspot = hotspot;
