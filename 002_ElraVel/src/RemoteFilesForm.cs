@@ -202,12 +202,12 @@ public sealed partial class RemoteFilesForm : Form
     }
 
     /// <summary>
-    /// Starts the next copy if nothing is on the wire. Called when one finishes, when one is added,
-    /// and when a walked folder's listing has been queued.
+    /// Starts the next copy if nothing is on the wire and no folder's listing is awaited. Called when
+    /// one finishes, when one is added, and when a walked folder's listing has been queued.
     /// </summary>
     private void StartNext()
     {
-        if (_current is not null) return;
+        if (_current is not null || _walking is not null) return;
 
         if (_queue.Count == 0)
         {
@@ -217,7 +217,15 @@ public sealed partial class RemoteFilesForm : Form
                 _walking = _pendingFolders.Dequeue();
                 // The destination has to exist before files are written into it, and a folder that
                 // holds nothing else still has to get made.
-                Directory.CreateDirectory(_walking.Value.into);
+                try { Directory.CreateDirectory(_walking.Value.into); }
+                catch (Exception ex)
+                {
+                    SetStatus("Cannot write to that folder: " + ex.Message, isError: true);
+                    _queue.Clear();
+                    _pendingFolders.Clear();
+                    _walking = null;
+                    return;
+                }
                 _session.RequestDirectory(_walking.Value.folder);
                 SetStatus("Reading " + _walking.Value.folder + "...");
                 return;
@@ -245,6 +253,10 @@ public sealed partial class RemoteFilesForm : Form
         if (!_session.RequestFile(next.RemotePath, next.SaveAs, true))
         {
             SetStatus("Could not ask for " + next.Name + ".", isError: true);
+            _queue.Clear();
+            _pendingFolders.Clear();
+            _cancel.Enabled = false;
+            UpdateButtons();
             return;
         }
 

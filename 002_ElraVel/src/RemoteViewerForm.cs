@@ -971,6 +971,8 @@ namespace ElraVel
             _stream = null;
             try { _client?.Close(); } catch { }
             _client = null;
+            try { _incomingFetch?.Dispose(); } catch { } // the .part file stays, as the resume point
+            _incomingFetch = null;
         }
 
         /// <summary>
@@ -1488,9 +1490,8 @@ namespace ElraVel
         {
             base.OnKeyUp(e);
             if (!_isConnected || !_controlEnabled) return;
-            if (e.KeyCode == Keys.Tab) return; // sent by ProcessCmdKey
 
-            // Paired with OnKeyDown: a key that went down there must come up here.
+            // Paired with OnKeyDown (ProcessCmdKey for Tab): a key that went down there must come up here.
             if (_keysDown.Contains(e.KeyCode))
                 SendKey(e.KeyCode, up: true);
 
@@ -1538,7 +1539,7 @@ namespace ElraVel
                 BitConverter.GetBytes((ushort)key).CopyTo(packet, 1);
                 BitConverter.GetBytes((ushort)0).CopyTo(packet, 3);
                 packet[5] = (byte)flags;
-                WritePacket(packet);
+                WriteInput(packet);
             }
             else
             {
@@ -1548,7 +1549,7 @@ namespace ElraVel
                 packet[1] = (byte)key;
                 packet[2] = 0; // Reserved
                 BitConverter.GetBytes((uint)(up ? 2 : 0)).CopyTo(packet, 3);
-                WritePacket(packet);
+                WriteInput(packet);
             }
         }
 
@@ -1579,7 +1580,7 @@ namespace ElraVel
             packet[0] = 12; // CMD_TEXT_INPUT
             BitConverter.GetBytes(bytes.Length).CopyTo(packet, 1);
             Array.Copy(bytes, 0, packet, 5, bytes.Length);
-            WritePacket(packet);
+            WriteInput(packet);
         }
 
         /// <summary>
@@ -1603,6 +1604,17 @@ namespace ElraVel
                 stream.Write(packet, 0, packet.Length);
                 stream.Flush();
             }
+        }
+
+        /// <summary>
+        /// Writes a key, text or mouse packet. A connection that has just dropped is left to the receive
+        /// loop to notice, rather than thrown out of the input handler (Mono's SslStream wraps the
+        /// failure in an AggregateException).
+        /// </summary>
+        private void WriteInput(byte[] packet)
+        {
+            try { WritePacket(packet); }
+            catch (Exception ex) when (ex is IOException or ObjectDisposedException or AggregateException) { }
         }
         
         /// <summary>
@@ -1888,7 +1900,7 @@ namespace ElraVel
                 BitConverter.GetBytes((int)action).CopyTo(rich, 9);
                 BitConverter.GetBytes(wheel).CopyTo(rich, 13);
                 BitConverter.GetBytes(horizontalWheel).CopyTo(rich, 17);
-                WritePacket(rich);
+                WriteInput(rich);
                 return;
             }
 
@@ -1899,7 +1911,7 @@ namespace ElraVel
                 moveFrame[0] = 1; // CMD_MOUSE_MOVE
                 BitConverter.GetBytes(absolute.Value.X).CopyTo(moveFrame, 1);
                 BitConverter.GetBytes(absolute.Value.Y).CopyTo(moveFrame, 1 + sizeof(int));
-                WritePacket(moveFrame);
+                WriteInput(moveFrame);
             }
 
             int legacyButtons = LegacyMouseFlags(action);
@@ -1908,7 +1920,7 @@ namespace ElraVel
                 var clickFrame = new byte[1 + sizeof(int)];
                 clickFrame[0] = 2; // CMD_MOUSE_BUTTON
                 BitConverter.GetBytes(legacyButtons).CopyTo(clickFrame, 1);
-                WritePacket(clickFrame);
+                WriteInput(clickFrame);
             }
         }
 
