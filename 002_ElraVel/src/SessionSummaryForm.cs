@@ -123,6 +123,7 @@ public sealed class SessionSummaryForm : Form
             {
                 try
                 {
+                    if (uiThread.IsDisposed) return;
                     new SessionSummaryForm(audit).Show();
                 }
                 catch (Exception ex)

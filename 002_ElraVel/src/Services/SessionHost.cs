@@ -251,6 +251,7 @@ public sealed class SessionHost : IDisposable
             if (SecurityPolicy.RotatePasswordAfterSession) SupportIdentity.RotatePassword();
         };
         lock (_sessions) _sessions.Add(session);
+        if (Server == null) session.End(SessionEndReason.Disconnected); // admitted while the host was disposed
         OnUi(() => ShowSession(session));
         _balloon("Mellavo", session.ChatOnly
             ? audit.ViewerName + " opened a chat with you."
@@ -272,6 +273,7 @@ public sealed class SessionHost : IDisposable
     /// <summary>The indicator for a control session; a chat-only session opens straight into its chat.</summary>
     private void ShowSession(IncomingSession session)
     {
+        if (_ui!.IsDisposed) return; // the session windows were closed before this came in
         if (session.ChatOnly)
         {
             ShowChat(session, null);
@@ -334,10 +336,14 @@ public sealed class SessionHost : IDisposable
     {
         Server?.Dispose();
         Server = null;
-        IncomingSession[] open;
-        lock (_sessions) open = _sessions.ToArray();
-        foreach (var session in open) session.End(SessionEndReason.Disconnected);
-        for (int i = 0; i < 50 && HasActiveSession; i++) Thread.Sleep(100);
+        for (int i = 0; i < 50 && HasActiveSession; i++)
+        {
+            // Again each time, for a session admitted while the server was stopping.
+            IncomingSession[] open;
+            lock (_sessions) open = _sessions.ToArray();
+            foreach (var session in open) session.End(SessionEndReason.Disconnected);
+            Thread.Sleep(100);
+        }
         OnUi(() =>
         {
             Application.OpenForms.Cast<Form>().Where(form => !form.InvokeRequired).ToList().ForEach(form => form.Close());
