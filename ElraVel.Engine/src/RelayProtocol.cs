@@ -50,8 +50,8 @@ public static class RelayProtocol
             return RelayStatus.Unauthorised;
         var expected = SignGrant(grant.Role, grant.SupportId, grant.ExpiresAt, relaySecret);
         return CryptographicOperations.FixedTimeEquals(
-            System.Text.Encoding.ASCII.GetBytes(expected),
-            System.Text.Encoding.ASCII.GetBytes(grant.Signature ?? ""))
+            Encoding.ASCII.GetBytes(expected),
+            Encoding.ASCII.GetBytes(grant.Signature ?? ""))
             ? RelayStatus.Connected : RelayStatus.Unauthorised;
     }
 
@@ -104,7 +104,7 @@ public static class RelayProtocol
         if (version != Version)
             throw new InvalidDataException($"relay protocol version {version} is not supported");
         var role = reader.ReadByte();
-        if (role is not 1 and not 2)
+        if ((RelayRole)role is not RelayRole.Agent and not RelayRole.Viewer)
             throw new InvalidDataException($"unknown role {role}");
         var supportId = ReadText(reader, MaxSupportIdLength, "support id");
         var timestamp = reader.ReadInt64();
@@ -127,8 +127,8 @@ public static class RelayProtocol
         // Not SequenceEqual on the strings: a difference one character in would take measurably
         // less time to reject.
         return CryptographicOperations.FixedTimeEquals(
-            System.Text.Encoding.ASCII.GetBytes(expected),
-            System.Text.Encoding.ASCII.GetBytes(hello.Signature ?? ""))
+            Encoding.ASCII.GetBytes(expected),
+            Encoding.ASCII.GetBytes(hello.Signature ?? ""))
             ? RelayStatus.Connected : RelayStatus.Unauthorised;
     }
 
@@ -191,7 +191,7 @@ public static class RelayProtocol
                 return false;
             if (!byte.TryParse(parts[0], out var role))
                 return false;
-            if (role is not 1 and not 2)
+            if ((RelayRole)role is not RelayRole.Agent and not RelayRole.Viewer)
                 return false;
             if (!long.TryParse(parts[2], out var expiresAt))
                 return false;
