@@ -64,7 +64,7 @@ public sealed class FrameCanvas : Control
     }
 
     /// <summary>
-    /// Patches the buffer with decoded tiles: bytes -> image -> one drawimage each. A bad tile is logged
+    /// Patches the buffer with decoded tiles: bytes -> image -> one DrawImage each. A bad tile is logged
     /// and skipped; losing one square for a frame is harmless, so a session never dies on one.
     /// </summary>
     public void ApplyTiles(IReadOnlyList<(Rectangle Bounds, byte[] Bytes)> tiles)

@@ -7,7 +7,7 @@ using ElraVel.Engine;
 namespace ElraVel;
 
 /// <summary>
-/// PD-50: what the guest's session indicator can tell after the link is already
+/// What the guest's session indicator can tell after the link is already
 /// gone. The indicator bar is torn down when the client disconnects, so this
 /// window is raised on the indicator's own thread just before that teardown so
 /// it outlives it.
@@ -37,8 +37,8 @@ public sealed class SessionSummaryForm : Form
         Text = Strings.Get("Summary_Window");
         _heading.Text = Strings.Get("Summary_Heading");
         _heading.ForeColor = audit.HasNotableEvents
-            ? Color.FromArgb(176, 42, 55)   // PD-66 danger red
-            : Color.FromArgb(14, 92, 65);   // PD-66 slime-green
+            ? Color.FromArgb(176, 42, 55)   // danger red
+            : Color.FromArgb(14, 92, 65);   // slime-green
 
         _body.Text = string.Join(Environment.NewLine, audit.Summarize());
         _close.Text = Strings.Get("Summary_Close");
@@ -50,7 +50,7 @@ public sealed class SessionSummaryForm : Form
         _dismiss.Tick += (_, _) => Close();
     }
 
-    /// <summary>Same lesson as the indicator bar (PD-72): the form's size is
+    /// <summary>Same lesson as the indicator bar: the form's size is
     /// chosen from the text it will carry, never the other way round. The
     /// designer size stays as the floor, then the window grows to the measured
     /// body — so one extra line of summary never spills below the button.</summary>

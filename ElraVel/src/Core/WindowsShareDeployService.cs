@@ -8,7 +8,7 @@ namespace ElraVel.Core;
 /// <summary>
 /// Installs the ElraVel API on a Windows Server running DesktopServer / Apache via
 /// the standard Windows administrative share (<c>\\&lt;server&gt;\C$</c>). The actual
-/// server does not need WinRM/PSExec ­— only its <c>C$</c> share must be reachable and
+/// server does not need WinRM/PSExec — only its <c>C$</c> share must be reachable and
 /// the chosen username/password is a local administrator on it.
 ///
 /// What gets written on the remote host:
