@@ -18,20 +18,20 @@ namespace ElraVel
             try
             {
                 // Window icon and logo are loaded from the Art folder when present.
-                string root = System.AppDomain.CurrentDomain.BaseDirectory;
-                string icoPath = System.IO.Path.Combine(root, "Art", "app_icon.ico");
-                if (System.IO.File.Exists(icoPath))
-                    Icon = new System.Drawing.Icon(icoPath);
-                string pngPath = System.IO.Path.Combine(root, "Art", "app_logo.png");
-                if (System.IO.File.Exists(pngPath))
+                string root = AppDomain.CurrentDomain.BaseDirectory;
+                string icoPath = Path.Combine(root, "Art", "app_icon.ico");
+                if (File.Exists(icoPath))
+                    Icon = new Icon(icoPath);
+                string pngPath = Path.Combine(root, "Art", "app_logo.png");
+                if (File.Exists(pngPath))
                 {
-                    _logoPictureBox.Image = System.Drawing.Image.FromFile(pngPath);
+                    _logoPictureBox.Image = Image.FromFile(pngPath);
                 }
             }
             catch { }
         }
 
-        protected override void OnLoad(System.EventArgs e)
+        protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
             Text = string.Format("About {0}", AssemblyTitle);

@@ -43,7 +43,7 @@ namespace ElraVel
             int textWidth = LogicalToDeviceUnits(TextWidth);
             int gap = LogicalToDeviceUnits(Gap);
 
-            _explanation.Size = new Size(textWidth, System.Math.Max(
+            _explanation.Size = new Size(textWidth, Math.Max(
                 _explanation.Height,
                 TextRenderer.MeasureText(_explanation.Text, _explanation.Font, new Size(textWidth, 0), TextFormatFlags.WordBreak).Height
                     + LogicalToDeviceUnits(6)));
@@ -56,14 +56,14 @@ namespace ElraVel
             _refresh.Location = new Point(_refresh.Left, y);
             _close.Location = new Point(_refresh.Right + LogicalToDeviceUnits(8), y);
 
-            int right = System.Math.Max(_close.Right, System.Math.Max(_explanation.Right, _password.Right));
+            int right = Math.Max(_close.Right, Math.Max(_explanation.Right, _password.Right));
             ClientSize = new Size(
-                System.Math.Max(minimum.Width, right + Padding.Right),
-                System.Math.Max(minimum.Height, _close.Bottom + Padding.Bottom));
+                Math.Max(minimum.Width, right + Padding.Right),
+                Math.Max(minimum.Height, _close.Bottom + Padding.Bottom));
         }
 
         /// <summary>Control.LogicalToDeviceUnits, which Mono lacks: the same scaling by the screen's DPI.</summary>
-        private new int LogicalToDeviceUnits(int value) { using var screen = Graphics.FromHwnd(IntPtr.Zero); return (int)System.Math.Round(value * screen.DpiX / 96f); }
+        private new int LogicalToDeviceUnits(int value) { using var screen = Graphics.FromHwnd(IntPtr.Zero); return (int)Math.Round(value * screen.DpiX / 96f); }
 
         private int StackField(Label caption, Label value, int y)
         {

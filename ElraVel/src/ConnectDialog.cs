@@ -5,7 +5,7 @@ using ElraVel.UI;
 
 namespace ElraVel;
 
-public partial class ConnectDialog : System.Windows.Forms.Form
+public partial class ConnectDialog : Form
 {
 
     // Fields
@@ -21,8 +21,8 @@ public partial class ConnectDialog : System.Windows.Forms.Form
         InitializeComponent();
         try
         {
-            string customIconPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Art", "app_icon.ico");
-            if (System.IO.File.Exists(customIconPath)) this.Icon = new System.Drawing.Icon(customIconPath);
+            string customIconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Art", "app_icon.ico");
+            if (File.Exists(customIconPath)) this.Icon = new Icon(customIconPath);
         }
         catch { }
     }

@@ -9,7 +9,7 @@ namespace ElraVel;
 /// A full-window progress / failure layer drawn over the remote display, so
 /// the operator sees what is happening instead of a frozen screen.
 /// </summary>
-public sealed class ConnectionOverlay : System.Windows.Forms.Panel
+public sealed class ConnectionOverlay : Panel
 {
     private const int TextWidth = 460;
 

@@ -60,11 +60,11 @@ namespace ElraVel
             _txtStatus = new System.Windows.Forms.TextBox();
             _gridSoftware = new System.Windows.Forms.DataGridView();
             _colNo = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            dataGridViewTextBoxColumn1 = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            dataGridViewTextBoxColumn2 = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            dataGridViewTextBoxColumn3 = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            dataGridViewTextBoxColumn4 = new System.Windows.Forms.DataGridViewTextBoxColumn();
-            dataGridViewTextBoxColumn5 = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            _colName = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            _colPublisher = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            _colVersion = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            _colInstalled = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            _colSize = new System.Windows.Forms.DataGridViewTextBoxColumn();
             _colFirstSeen = new System.Windows.Forms.DataGridViewTextBoxColumn();
             _colLastSeen = new System.Windows.Forms.DataGridViewTextBoxColumn();
             _colStatus = new System.Windows.Forms.DataGridViewTextBoxColumn();
@@ -364,7 +364,7 @@ namespace ElraVel
             dataGridViewCellStyle2.WrapMode = System.Windows.Forms.DataGridViewTriState.True;
             _gridSoftware.ColumnHeadersDefaultCellStyle = dataGridViewCellStyle2;
             _gridSoftware.ColumnHeadersHeight = 40;
-            _gridSoftware.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] { _colNo, dataGridViewTextBoxColumn1, dataGridViewTextBoxColumn2, dataGridViewTextBoxColumn3, dataGridViewTextBoxColumn4, dataGridViewTextBoxColumn5, _colFirstSeen, _colLastSeen, _colStatus });
+            _gridSoftware.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] { _colNo, _colName, _colPublisher, _colVersion, _colInstalled, _colSize, _colFirstSeen, _colLastSeen, _colStatus });
             dataGridViewCellStyle3.Alignment = System.Windows.Forms.DataGridViewContentAlignment.MiddleLeft;
             dataGridViewCellStyle3.BackColor = System.Drawing.Color.White;
             dataGridViewCellStyle3.Font = new System.Drawing.Font("Segoe UI", 7.875F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 0);
@@ -401,45 +401,45 @@ namespace ElraVel
             _colNo.ReadOnly = true;
             _colNo.Width = 94;
             // 
-            // dataGridViewTextBoxColumn1
+            // _colName
             // 
-            dataGridViewTextBoxColumn1.HeaderText = "Name";
-            dataGridViewTextBoxColumn1.MinimumWidth = 10;
-            dataGridViewTextBoxColumn1.Name = "dataGridViewTextBoxColumn1";
-            dataGridViewTextBoxColumn1.ReadOnly = true;
-            dataGridViewTextBoxColumn1.Width = 116;
+            _colName.HeaderText = "Name";
+            _colName.MinimumWidth = 10;
+            _colName.Name = "_colName";
+            _colName.ReadOnly = true;
+            _colName.Width = 116;
             // 
-            // dataGridViewTextBoxColumn2
+            // _colPublisher
             // 
-            dataGridViewTextBoxColumn2.HeaderText = "Publisher";
-            dataGridViewTextBoxColumn2.MinimumWidth = 10;
-            dataGridViewTextBoxColumn2.Name = "dataGridViewTextBoxColumn2";
-            dataGridViewTextBoxColumn2.ReadOnly = true;
-            dataGridViewTextBoxColumn2.Width = 150;
+            _colPublisher.HeaderText = "Publisher";
+            _colPublisher.MinimumWidth = 10;
+            _colPublisher.Name = "_colPublisher";
+            _colPublisher.ReadOnly = true;
+            _colPublisher.Width = 150;
             // 
-            // dataGridViewTextBoxColumn3
+            // _colVersion
             // 
-            dataGridViewTextBoxColumn3.HeaderText = "Version";
-            dataGridViewTextBoxColumn3.MinimumWidth = 10;
-            dataGridViewTextBoxColumn3.Name = "dataGridViewTextBoxColumn3";
-            dataGridViewTextBoxColumn3.ReadOnly = true;
-            dataGridViewTextBoxColumn3.Width = 131;
+            _colVersion.HeaderText = "Version";
+            _colVersion.MinimumWidth = 10;
+            _colVersion.Name = "_colVersion";
+            _colVersion.ReadOnly = true;
+            _colVersion.Width = 131;
             // 
-            // dataGridViewTextBoxColumn4
+            // _colInstalled
             // 
-            dataGridViewTextBoxColumn4.HeaderText = "Installed";
-            dataGridViewTextBoxColumn4.MinimumWidth = 10;
-            dataGridViewTextBoxColumn4.Name = "dataGridViewTextBoxColumn4";
-            dataGridViewTextBoxColumn4.ReadOnly = true;
-            dataGridViewTextBoxColumn4.Width = 142;
+            _colInstalled.HeaderText = "Installed";
+            _colInstalled.MinimumWidth = 10;
+            _colInstalled.Name = "_colInstalled";
+            _colInstalled.ReadOnly = true;
+            _colInstalled.Width = 142;
             // 
-            // dataGridViewTextBoxColumn5
+            // _colSize
             // 
-            dataGridViewTextBoxColumn5.HeaderText = "Size (MB)";
-            dataGridViewTextBoxColumn5.MinimumWidth = 10;
-            dataGridViewTextBoxColumn5.Name = "dataGridViewTextBoxColumn5";
-            dataGridViewTextBoxColumn5.ReadOnly = true;
-            dataGridViewTextBoxColumn5.Width = 152;
+            _colSize.HeaderText = "Size (MB)";
+            _colSize.MinimumWidth = 10;
+            _colSize.Name = "_colSize";
+            _colSize.ReadOnly = true;
+            _colSize.Width = 152;
             // 
             // _colFirstSeen
             // 
@@ -590,11 +590,11 @@ namespace ElraVel
         private System.Windows.Forms.TextBox _txtStatus;
         private System.Windows.Forms.DataGridView _gridSoftware;
         private System.Windows.Forms.DataGridViewTextBoxColumn _colNo;
-        private System.Windows.Forms.DataGridViewTextBoxColumn dataGridViewTextBoxColumn1;
-        private System.Windows.Forms.DataGridViewTextBoxColumn dataGridViewTextBoxColumn2;
-        private System.Windows.Forms.DataGridViewTextBoxColumn dataGridViewTextBoxColumn3;
-        private System.Windows.Forms.DataGridViewTextBoxColumn dataGridViewTextBoxColumn4;
-        private System.Windows.Forms.DataGridViewTextBoxColumn dataGridViewTextBoxColumn5;
+        private System.Windows.Forms.DataGridViewTextBoxColumn _colName;
+        private System.Windows.Forms.DataGridViewTextBoxColumn _colPublisher;
+        private System.Windows.Forms.DataGridViewTextBoxColumn _colVersion;
+        private System.Windows.Forms.DataGridViewTextBoxColumn _colInstalled;
+        private System.Windows.Forms.DataGridViewTextBoxColumn _colSize;
         private System.Windows.Forms.DataGridViewTextBoxColumn _colFirstSeen;
         private System.Windows.Forms.DataGridViewTextBoxColumn _colLastSeen;
         private System.Windows.Forms.DataGridViewTextBoxColumn _colStatus;

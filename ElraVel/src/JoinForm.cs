@@ -51,8 +51,8 @@ namespace ElraVel
         {
             try
             {
-                var iconPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Art", "app_icon.ico");
-                if (System.IO.File.Exists(iconPath))
+                var iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Art", "app_icon.ico");
+                if (File.Exists(iconPath))
                 {
                     Icon = new Icon(iconPath);
                 }

@@ -19,13 +19,13 @@ namespace ElraVel
         // --- STATE AND CONFIGURATION ---
         private readonly ApiService _api = new ApiService();
         private SyncService? _syncService;
-        private ElraVel.Services.WindowsLogMonitor? _winLogMonitor;
+        private WindowsLogMonitor? _winLogMonitor;
         private System.Windows.Forms.Timer? _winLogTimer;
         private Dictionary<string, RemoteViewerForm> _activeViewers = new Dictionary<string, RemoteViewerForm>();
         private bool _startHidden = false;
         private readonly bool _isAgent;                           // false = Mode::RemoteControl (no syncing)
-        private ElraVel.Services.SessionHost? _sessionHost;      // serves incoming sessions on the agent side
-        private ElraVel.Services.AccessRequestWatcher? _accessRequests;
+        private SessionHost? _sessionHost;      // serves incoming sessions on the agent side
+        private AccessRequestWatcher? _accessRequests;
         private string? _lastChatIp;                             // clicking the balloon reopens this chat
         private NotifyIcon? _trayIcon;
         private ContextMenuStrip? _trayMenu;
@@ -53,7 +53,7 @@ namespace ElraVel
         private Label _statusLabel;
         private MenuStrip _mainMenu;
         private ToolStripMenuItem _menuFile;
-        private ToolStripMenuItem _menuFileExit;
+        private ToolStripMenuItem _menuFileMinimizeToTray;
         private ToolStripMenuItem _menuActions;
         private ToolStripMenuItem _menuActionsRefresh;
         private ToolStripMenuItem _menuActionsSupport;
@@ -66,12 +66,12 @@ namespace ElraVel
         private PictureBox pictureBox1;
 
         // --- UI COLORS ---
-        private readonly Color _primaryColor = Color.FromArgb(11, 61, 32);
+        private readonly Color _primaryColor = ModernUi.Ink;
         private readonly Color _errorColor   = Color.FromArgb(0xD1, 0x34, 0x38);   // Offline red
-        private readonly Color _successColor = Color.FromArgb(0x12, 0x85, 0x5F);   // Online success green
-        private readonly Color _backgroundColor = Color.FromArgb(0xF3, 0xF8, 0xF5);
+        private readonly Color _successColor = ModernUi.Success;   // Online success green
+        private readonly Color _backgroundColor = ModernUi.Surface;
         private readonly Color _surfaceColor    = Color.White;
-        private readonly Color _textColor       = Color.FromArgb(0x0B, 0x3D, 0x20);
+        private readonly Color _textColor       = ModernUi.Ink;
 
         public MainForm(bool startHidden = false, bool isAgent = true)
         {
@@ -86,7 +86,7 @@ namespace ElraVel
         
         private void WireMenuEvents()
         {
-            _menuFileExit.Click += (s, e) => Hide();
+            _menuFileMinimizeToTray.Click += (s, e) => Hide();
             _menuActionsRefresh.Click += async (s, e) => await LoadHostsAsync();
             _menuActionsSupport.Click += (s, e) => OpenRemoteSupport();
             _menuHelpAbout.Click += (s, e) => ShowAbout();
@@ -220,7 +220,7 @@ namespace ElraVel
             // Initialize and Run Windows Log Monitor
             if (_isAgent)
             {
-                _winLogMonitor = new ElraVel.Services.WindowsLogMonitor();
+                _winLogMonitor = new WindowsLogMonitor();
                 _winLogTimer = new System.Windows.Forms.Timer();
                 _winLogTimer.Interval = 60000;
                 _winLogTimer.Tick += async (s, ev) => await _winLogMonitor.PollLogsAsync();
@@ -242,7 +242,7 @@ namespace ElraVel
                 if (!_sessionHost.Start())
                 {
                     MessageBox.Show(
-                        $"Could not start the remote session listener on port {5600}." +
+                        $"Could not start the remote session listener on port {SessionServer.DefaultPort}." +
                         $"{Environment.NewLine}{Environment.NewLine}Another program is using it, " +
                         "so this computer cannot be reached.",
                         "Server Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -794,7 +794,7 @@ namespace ElraVel
 
             try
             {
-                var viewer = new RemoteViewerForm(targetAddress, 5600, autoChat, chatOnly);
+                var viewer = new RemoteViewerForm(targetAddress, SessionServer.DefaultPort, autoChat, chatOnly);
                 viewer.SetSessionToken(sessionToken);
                 viewer.SetSupportPassword(supportPassword);
                 viewer.SetExpectedCertThumbprint(certThumbprint);
@@ -857,10 +857,10 @@ namespace ElraVel
 
                     if (!output.Contains(ruleName))
                     {
-                        var logicPsi = new ProcessStartInfo
+                        var addRulePsi = new ProcessStartInfo
                         {
                             FileName = "netsh",
-                            Arguments = $"advfirewall firewall add rule name=\"{ruleName}\" dir=in action=allow protocol=TCP localport={5600} profile=any",
+                            Arguments = $"advfirewall firewall add rule name=\"{ruleName}\" dir=in action=allow protocol=TCP localport={SessionServer.DefaultPort} profile=any",
                             Verb = "runas",
                             UseShellExecute = true,
                             WindowStyle = ProcessWindowStyle.Hidden
@@ -868,7 +868,7 @@ namespace ElraVel
 
                         try
                         {
-                            Process.Start(logicPsi)?.Dispose();
+                            Process.Start(addRulePsi)?.Dispose();
                         }
                         catch (System.ComponentModel.Win32Exception)
                         {
@@ -922,7 +922,7 @@ namespace ElraVel
             _statusLabel = new Label();
             _mainMenu = new MenuStrip();
             _menuFile = new ToolStripMenuItem();
-            _menuFileExit = new ToolStripMenuItem();
+            _menuFileMinimizeToTray = new ToolStripMenuItem();
             _menuView = new ToolStripMenuItem();
             _menuViewLogs = new ToolStripMenuItem();
             _menuViewSoftware = new ToolStripMenuItem();
@@ -1092,16 +1092,16 @@ namespace ElraVel
             // 
             // _menuFile
             // 
-            _menuFile.DropDownItems.AddRange(new ToolStripItem[] { _menuFileExit });
+            _menuFile.DropDownItems.AddRange(new ToolStripItem[] { _menuFileMinimizeToTray });
             _menuFile.Name = "_menuFile";
             _menuFile.Size = new Size(78, 41);
             _menuFile.Text = "File";
             // 
-            // _menuFileExit
+            // _menuFileMinimizeToTray
             // 
-            _menuFileExit.Name = "_menuFileExit";
-            _menuFileExit.Size = new Size(359, 46);
-            _menuFileExit.Text = "Minimize to Tray";
+            _menuFileMinimizeToTray.Name = "_menuFileMinimizeToTray";
+            _menuFileMinimizeToTray.Size = new Size(359, 46);
+            _menuFileMinimizeToTray.Text = "Minimize to Tray";
             // 
             // _menuView
             // 

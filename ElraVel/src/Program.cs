@@ -43,12 +43,12 @@ internal static class Program
                 ServiceBase.Run(new AgentService());
                 return 0;
             case RunMode.InstallService:
-                if (!ServiceControl.Install(typeof(Program).Assembly.Location, out var installed)) return Report(false, installed);
-                var started = ServiceControl.Start(out var start);
+                if (!ServiceControl.Install(typeof(Program).Assembly.Location, out var installMessage)) return Report(false, installMessage);
+                var started = ServiceControl.Start(out var startMessage);
                 FirewallManager.EnsureFirewallRules();
-                return Report(started, installed + " " + start);
+                return Report(started, installMessage + " " + startMessage);
             case RunMode.UninstallService:
-                return Report(ServiceControl.Uninstall(out var removed), removed);
+                return Report(ServiceControl.Uninstall(out var uninstallMessage), uninstallMessage);
             case RunMode.ServiceStatus:
                 var state = ServiceControl.GetState();
                 return Report(state != ServiceState.Unknown, state switch

@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using Serilog;
 using ElraVel.Engine;
 using ElraVel.Core;
+using ElraVel.Services;
 using ElraVel.UI;
 using InputSimulator = ElraVel.Engine.Input.InputSimulator;
 
@@ -79,7 +80,7 @@ namespace ElraVel
         
         // Fetch-a-remote-file state. One transfer at a time, reassembled the same way an
         // upload is - one write stream, chunks appended as they arrive.
-        private System.IO.FileStream? _incomingFetch;
+        private FileStream? _incomingFetch;
         private string _incomingFetchPath = "";
         private long _incomingFetchExpected;
         private long _incomingFetchReceived;
@@ -135,7 +136,7 @@ namespace ElraVel
 
         private const string NewParagraph = "\n\n";
 
-        public RemoteViewerForm(string ip, int port = 5600, bool autoChat = false, bool chatOnly = false)
+        public RemoteViewerForm(string ip, int port = SessionServer.DefaultPort, bool autoChat = false, bool chatOnly = false)
         {
             _targetIp = ip;
             _port = port;
@@ -157,8 +158,8 @@ namespace ElraVel
             
             // Icon
             try {
-                var icoPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Art", "app_icon.ico");
-                if (System.IO.File.Exists(icoPath)) this.Icon = new Icon(icoPath);
+                var icoPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Art", "app_icon.ico");
+                if (File.Exists(icoPath)) this.Icon = new Icon(icoPath);
             } catch { }
         }
         
@@ -177,8 +178,8 @@ namespace ElraVel
             
             // Icon
             try {
-                var icoPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Art", "app_icon.ico");
-                if (System.IO.File.Exists(icoPath)) this.Icon = new Icon(icoPath);
+                var icoPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Art", "app_icon.ico");
+                if (File.Exists(icoPath)) this.Icon = new Icon(icoPath);
             } catch { }
         }
         
@@ -223,12 +224,11 @@ namespace ElraVel
             var scaleMenu = new ToolStripMenuItem("Resolution");
             foreach (var percent in FrameScaler.AllowedPercentages)
             {
-                int value = percent;
                 var item = new ToolStripMenuItem(percent == 100 ? "100% (native)" : percent + "%")
                 {
                     Checked = percent == _scalePercent
                 };
-                item.Click += (_, _) => SetScale(value);
+                item.Click += (_, _) => SetScale(percent);
                 scaleMenu.DropDownItems.Add(item);
             }
             _menuViewScale = scaleMenu;
@@ -312,19 +312,17 @@ namespace ElraVel
             var quality = new ToolStripDropDownButton("Quality") { DisplayStyle = ToolStripItemDisplayStyle.Text };
             foreach (var (label, value) in new[] { ("High", 90), ("Medium", 60), ("Low", 30) })
             {
-                int q = value;
                 quality.DropDownItems.Add(new ToolStripMenuItem(label, null,
-                    (_, _) => SetQuality(q, sendToHost: true)));
+                    (_, _) => SetQuality(value, sendToHost: true)));
             }
             _toolBar.Items.Add(quality);
 
             var size = new ToolStripDropDownButton("Size") { DisplayStyle = ToolStripItemDisplayStyle.Text };
             foreach (int percent in FrameScaler.AllowedPercentages)
             {
-                int value = percent;
                 size.DropDownItems.Add(new ToolStripMenuItem(
                     percent == 100 ? "100% (native)" : percent + "%", null,
-                    (_, _) => SetScale(value)));
+                    (_, _) => SetScale(percent)));
             }
             _toolBar.Items.Add(size);
 
@@ -368,8 +366,8 @@ namespace ElraVel
 
             // The toolbar arrives after the first layout, so the picture has to be placed
             // again once it is there and how tall it turned out to be is known.
-            _toolBar.SizeChanged += (_, _) => AdjustPictureBoxLayout();
-            AdjustPictureBoxLayout();
+            _toolBar.SizeChanged += (_, _) => AdjustScreenBoxLayout();
+            AdjustScreenBoxLayout();
         }
 
         /// <summary>Paints the menu strips in the application's palette and font.</summary>
@@ -406,7 +404,7 @@ namespace ElraVel
         {
             base.OnResize(e);
             if (_menuViewFit.Checked)
-                AdjustPictureBoxLayout();
+                AdjustScreenBoxLayout();
             else
                 CenterScreenBox();
         }
@@ -416,7 +414,7 @@ namespace ElraVel
             (_menuStrip?.Visible == true ? _menuStrip.Height : 0)
             + (_toolBar?.Visible == true ? _toolBar.Height : 0);
 
-        private void AdjustPictureBoxLayout()
+        private void AdjustScreenBoxLayout()
         {
             if (_screenBox == null) return;
 
@@ -539,7 +537,7 @@ namespace ElraVel
         {
             _screenBox.Fit = FrameFit.Fit;
             UpdateViewMenuState();
-            AdjustPictureBoxLayout();
+            AdjustScreenBoxLayout();
         }
 
         private void MenuViewStretch_Click(object sender, EventArgs e)
@@ -596,7 +594,7 @@ namespace ElraVel
 
                 // The full-screen position is stale: fit the picture again, or centre it.
                 if (_menuViewFit.Checked)
-                    AdjustPictureBoxLayout();
+                    AdjustScreenBoxLayout();
                 else
                     CenterScreenBox();
             }
@@ -1142,7 +1140,7 @@ namespace ElraVel
                 _stream.Write(userBytes, 0, userBytes.Length);
 
                 // One mode-and-version byte: chat (1) or control (0).
-                var encodedMode = RemoteProtocol.EncodeMode((byte)(_chatOnly ? 1 : 0), 9);
+                var encodedMode = RemoteProtocol.EncodeMode((byte)(_chatOnly ? 1 : 0), RemoteProtocol.Version);
                 _stream.WriteByte(encodedMode);
 
                 // Send Password
@@ -1181,24 +1179,24 @@ namespace ElraVel
                 }
 
                 // Read Remote Host Name
-                byte[] nameLenBuff = new byte[4];
-                _stream.ReadExactly(nameLenBuff, 0, 4);
-                int hostLen = ProtocolReader.CheckLength(BitConverter.ToInt32(nameLenBuff, 0), 256, "host name");
+                byte[] intBuffer = new byte[4];
+                _stream.ReadExactly(intBuffer, 0, 4);
+                int hostLen = ProtocolReader.CheckLength(BitConverter.ToInt32(intBuffer, 0), 256, "host name");
                 byte[] hostBuff = new byte[hostLen];
                 _stream.ReadExactly(hostBuff, 0, hostLen);
                 string remoteHost = Encoding.UTF8.GetString(hostBuff);
 
                 // Read Remote Host User
-                _stream.ReadExactly(nameLenBuff, 0, 4);
-                int userLen = ProtocolReader.CheckLength(BitConverter.ToInt32(nameLenBuff, 0), 256, "host user name");
+                _stream.ReadExactly(intBuffer, 0, 4);
+                int userLen = ProtocolReader.CheckLength(BitConverter.ToInt32(intBuffer, 0), 256, "host user name");
                 byte[] userBuff = new byte[userLen];
                 _stream.ReadExactly(userBuff, 0, userLen);
                 string remoteUser = Encoding.UTF8.GetString(userBuff);
 
                 // Read Host Version (4 bytes). Old hosts cannot accept the richer input
                 // commands, so the window falls back to the simple ones.
-                _stream.ReadExactly(nameLenBuff, 0, 4);
-                int hostVersion = BitConverter.ToInt32(nameLenBuff, 0);
+                _stream.ReadExactly(intBuffer, 0, 4);
+                int hostVersion = BitConverter.ToInt32(intBuffer, 0);
                 _hostSupportsRichInput = RemoteProtocol.SupportsRichInput(hostVersion);
                 _hostSupportsMonitors = RemoteProtocol.SupportsMonitors(hostVersion);
                 _hostSupportsFileBrowser = RemoteProtocol.SupportsFileBrowser(hostVersion);
@@ -1235,7 +1233,7 @@ namespace ElraVel
                 {
                     Text = $"Connected to {_targetIp} ({_remoteWidth}x{_remoteHeight})"
                         + (_viaRelay ? "  (via relay)" : "");
-                    AdjustPictureBoxLayout();
+                    AdjustScreenBoxLayout();
                 });
 
                 return AttemptResult.Connected;
@@ -1300,8 +1298,7 @@ namespace ElraVel
                         else if (cmd == 21) // video frame
                         {
                             var payload = FrameProtocol.ReadVideo(reader);
-                            var canvas = _screenBox;
-                            if (canvas is { IsDisposed: false })
+                            if (_screenBox is { IsDisposed: false })
                             {
                                 _screenBox.ApplyVideo(payload);
                                 _framesApplied++;
@@ -1315,7 +1312,7 @@ namespace ElraVel
                         else if (cmd == 17) // fetched file begins
                         {
                             // Name, size, and - from hosts that can resume - the offset it starts at.
-                            string name = ProtocolReader.ReadText(reader, 1024, "incoming file name");
+                            string name = ProtocolReader.ReadText(reader, FrameProtocol.MaxNameBytes, "incoming file name");
                             long size = reader.ReadInt64();
                             long resumed = _hostSupportsFileManager ? reader.ReadInt64() : 0;
                             BeginIncomingFetch(name, size, resumed);
@@ -1337,7 +1334,7 @@ namespace ElraVel
                         {
                             bool ok = reader.ReadBoolean();
                             string message = ProtocolReader.ReadText(
-                                reader, 4096, "file end message");
+                                reader, FrameProtocol.MaxMessageBytes, "file end message");
                             FinishIncomingFetch(ok, message);
                         }
                         else if (cmd == 15) // monitor list
@@ -1378,7 +1375,7 @@ namespace ElraVel
                     catch (Exception ex)
                     {
                         // Distinguish expected disconnection from real errors
-                        if (ex is System.IO.IOException || ex is System.Net.Sockets.SocketException || ex is ObjectDisposedException)
+                        if (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
                         {
                             Log.Information("Viewer: Connection terminated (Expected: {Message})", ex.Message);
                         }
@@ -1423,7 +1420,7 @@ namespace ElraVel
                     if (_screenBox.IsDisposed) return;
 
                     if (_menuViewFit.Checked)
-                        AdjustPictureBoxLayout();
+                        AdjustScreenBoxLayout();
                     else
                         CenterScreenBox();
 
@@ -1747,7 +1744,7 @@ namespace ElraVel
                 foreach (string path in paths)
                 {
                     cancellation.Token.ThrowIfCancellationRequested();
-                    string name = System.IO.Path.GetFileName(path);
+                    string name = Path.GetFileName(path);
 
                     // Off the UI thread, since a large file takes minutes. Progress is
                     // posted back rather than read from a worker.
@@ -1806,7 +1803,7 @@ namespace ElraVel
                 throw new IOException($"{info.Name} is larger than the 2 GB limit.");
 
             byte[] nameBytes = Encoding.UTF8.GetBytes(info.Name);
-            if (nameBytes.Length > 1024)
+            if (nameBytes.Length > FrameProtocol.MaxNameBytes)
                 throw new IOException($"The name of {info.Name} is too long to send.");
 
             // Only a host with the file manager is told which folder to put the file in.
@@ -2013,13 +2010,13 @@ namespace ElraVel
                 _incomingFetchPath = saveAs;
                 string partial = saveAs + ".part";
 
-                if (resume && _hostSupportsFileManager && System.IO.File.Exists(partial))
-                    resumeAt = new System.IO.FileInfo(partial).Length;
+                if (resume && _hostSupportsFileManager && File.Exists(partial))
+                    resumeAt = new FileInfo(partial).Length;
 
                 // Append from where the host will seek to, or start fresh.
                 _incomingFetch = resumeAt > 0
-                    ? new System.IO.FileStream(partial, System.IO.FileMode.Append, System.IO.FileAccess.Write)
-                    : new System.IO.FileStream(partial, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                    ? new FileStream(partial, FileMode.Append, FileAccess.Write)
+                    : new FileStream(partial, FileMode.Create, FileAccess.Write);
                 _incomingFetchResumedAt = resumeAt;
                 _incomingFetchReceived = resumeAt;
                 _incomingFetchExpected = 0;
@@ -2054,9 +2051,9 @@ namespace ElraVel
         {
             if (!CanManageHostFiles) return false;
 
-            using var buffer = new System.IO.MemoryStream();
-            using (var writer = new System.IO.BinaryWriter(buffer, System.Text.Encoding.UTF8, leaveOpen: true))
-                ElraVel.Engine.FrameProtocol.WriteFileAction(writer, action, path, argument);
+            using var buffer = new MemoryStream();
+            using (var writer = new BinaryWriter(buffer, Encoding.UTF8, leaveOpen: true))
+                FrameProtocol.WriteFileAction(writer, action, path, argument);
             WritePacket(buffer.ToArray());
             return true;
         }
@@ -2094,14 +2091,14 @@ namespace ElraVel
             try
             {
                 _incomingFetch?.Dispose();
-                string? destination = _incomingFetchPath + ".part";
+                string partial = _incomingFetchPath + ".part";
 
                 _incomingFetch = offset > 0
-                    ? new System.IO.FileStream(destination, System.IO.FileMode.Open, System.IO.FileAccess.Write)
-                    : new System.IO.FileStream(destination, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                    ? new FileStream(partial, FileMode.Open, FileAccess.Write)
+                    : new FileStream(partial, FileMode.Create, FileAccess.Write);
 
                 if (offset > 0) _incomingFetch.SetLength(offset);   // cut off what did not agree
-                _incomingFetch.Seek(0, System.IO.SeekOrigin.End);   // and write from the agreed point
+                _incomingFetch.Seek(0, SeekOrigin.End);   // and write from the agreed point
                 _incomingFetchResumedAt = offset;
             }
             catch (Exception ex)
@@ -2139,12 +2136,12 @@ namespace ElraVel
             {
                 if (ok)
                 {
-                    if (System.IO.File.Exists(destination)) System.IO.File.Delete(destination);
-                    System.IO.File.Move(partial, destination);
+                    if (File.Exists(destination)) File.Delete(destination);
+                    File.Move(partial, destination);
                 }
-                else if (System.IO.File.Exists(partial))
+                else if (File.Exists(partial))
                 {
-                    System.IO.File.Delete(partial);
+                    File.Delete(partial);
                 }
             }
             catch (Exception ex)

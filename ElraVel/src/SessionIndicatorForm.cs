@@ -8,7 +8,7 @@ namespace ElraVel
 {
     public class SessionIndicatorForm : Form
     {
-        /// <summary>PD-72: whether the bar is shrunk to a status-only strip.</summary>
+        /// <summary>Whether the bar is shrunk to a status-only strip.</summary>
         private bool _isCollapsed;
         private Size _normalSize;
         private Size _collapsedSize;
@@ -48,8 +48,8 @@ namespace ElraVel
 
             try
             {
-                string icoPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Art", "app_icon.ico");
-                if (System.IO.File.Exists(icoPath))
+                string icoPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Art", "app_icon.ico");
+                if (File.Exists(icoPath))
                     Icon = new Icon(icoPath);
             }
             catch { /* fall back to default icon */ }
@@ -57,7 +57,7 @@ namespace ElraVel
             LayOutForText();
         }
 
-        /// <summary>PD-72: size the bar by measurement, not by the designer
+        /// <summary>Size the bar by measurement, not by the designer
         /// canvas. Every label sizes to its own text at runtime and both the
         /// form and the buttons follow it. The designer values remain only as
         /// the minimum size; this runs on every construction.</summary>
@@ -84,20 +84,20 @@ namespace ElraVel
             _btnDisconnect.AutoSize = false;
             _btnChat.AutoSize = false;
 
-            int showMarker = _btnCollapse.Width;
+            int collapseWidth = _btnCollapse.Width;
             _normalSize = new Size(
-                Math.Max(designerSize.Width, Gap + labelColumn + Gap + _buttonSize.Width + Gap + showMarker + Gap),
+                Math.Max(designerSize.Width, Gap + labelColumn + Gap + _buttonSize.Width + Gap + collapseWidth + Gap),
                 Math.Max(designerSize.Height, Gap + Math.Max(labelRows, _buttonSize.Height * 2 + Gap) + Gap));
-            // PD-75: collapsed is the top-left status label and the right-aligned
+            // Collapsed is the top-left status label and the right-aligned
             // collapse button, nothing else.
             _collapsedSize = new Size(
-                Gap + _lblStatus.PreferredSize.Width + Gap + showMarker + Gap,
+                Gap + _lblStatus.PreferredSize.Width + Gap + collapseWidth + Gap,
                 Gap + _lblStatus.PreferredSize.Height + Gap);
 
             ApplyLayout();
         }
 
-        /// <summary>PD-72/PD-75: current size + the two vertical buttons. Called
+        /// <summary>Current size + the two vertical buttons. Called
         /// from LayOutForText and again on every collapse toggle, so they never
         /// drift back to the hardcoded designer values.</summary>
         private void ApplyLayout()
@@ -110,7 +110,7 @@ namespace ElraVel
 
             if (_isCollapsed)
             {
-                // PD-75: only the status label and the collapse button remain.
+                // Only the status label and the collapse button remain.
                 _btnCollapse.Location = new Point(size.Width - _btnCollapse.Width - m, m);
                 return;
             }
@@ -126,13 +126,13 @@ namespace ElraVel
             _btnCollapse.Location = new Point(size.Width - _btnCollapse.Width - Gap, m);
         }
 
-        /// <summary>PD-72: collapse hides the user label and the buttons and
+        /// <summary>Collapse hides the user label and the buttons and
         /// leaves one status word, so the bar stops covering host UI. The
         /// connection is unchanged.</summary>
         private void ToggleCollapse()
         {
             _isCollapsed = !_isCollapsed;
-            // PD-75: the glyph says what a click does: "–" collapses,
+            // The glyph says what a click does: "–" collapses,
             // "+" expands again.
             _btnCollapse.Text = _isCollapsed ? "+" : "–";
             _lblStatus.Text = Strings.Get(_isCollapsed ? "Indicator_Short" : "Indicator_Active");

@@ -206,8 +206,7 @@ public sealed class UnattendedAccessForm : Form
     {
         try
         {
-            var self = Application.ExecutablePath;
-            var startInfo = new ProcessStartInfo(self)
+            var startInfo = new ProcessStartInfo(Application.ExecutablePath)
             {
                 Arguments = "--install-service",
                 UseShellExecute = true,
@@ -231,8 +230,7 @@ public sealed class UnattendedAccessForm : Form
     {
         try
         {
-            var self = Application.ExecutablePath;
-            var startInfo = new ProcessStartInfo(self)
+            var startInfo = new ProcessStartInfo(Application.ExecutablePath)
             {
                 Arguments = "--unattended-setup",
                 UseShellExecute = true,

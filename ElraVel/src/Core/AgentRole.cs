@@ -16,8 +16,7 @@ public static class AgentRole
     {
         get
         {
-            var state = ServiceControl.GetState();
-            return state == ServiceState.Running;
+            return ServiceControl.GetState() == ServiceState.Running;
         }
     }
 

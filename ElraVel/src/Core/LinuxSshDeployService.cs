@@ -334,8 +334,8 @@ namespace ElraVel.Core {
                 return overridePath;
             }
             // Default: PHP_Server folder next to the exe.
-            string default_ = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PHP_Server");
-            if (Directory.Exists(default_)) { return default_; }
+            string publishDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PHP_Server");
+            if (Directory.Exists(publishDir)) { return publishDir; }
             // Dev fallback.
             try {
                 string? ancestor = Directory.GetParent(AppDomain.CurrentDomain.BaseDirectory)?.Parent?.Parent?.FullName;
@@ -344,7 +344,7 @@ namespace ElraVel.Core {
                     if (Directory.Exists(cand)) return cand;
                 }
             } catch {}
-            return default_;
+            return publishDir;
         }
 
         private static string SanitizeFolder(string folder, string fallback) {

@@ -15,7 +15,7 @@ public static class ServiceControl
   + "through elevation prompts.";
 
  private const uint SC_MANAGER_CONNECT = 0x0001;
- private const uint SC_MANAGER_CREATE_SERVICE = 0x0003;
+ private const uint SC_MANAGER_CREATE_SERVICE = 0x0002;
  private const uint SERVICE_QUERY_STATUS = 0x0004;
  private const uint SERVICE_START = 0x0010;
  private const uint SERVICE_STOP = 0x0020;
@@ -118,7 +118,7 @@ public static class ServiceControl
  /// <param name="executablePath">The host executable, registered with the --service switch.</param>
  public static bool Install(string executablePath, out string message)
  {
-  IntPtr manager = OpenSCManager(null, null, SC_MANAGER_CREATE_SERVICE);
+  IntPtr manager = OpenSCManager(null, null, SC_MANAGER_CONNECT | SC_MANAGER_CREATE_SERVICE);
   if (manager == IntPtr.Zero)
   {
    message = Explain(Marshal.GetLastWin32Error(), "open the service control manager");

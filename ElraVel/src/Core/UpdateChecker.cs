@@ -90,7 +90,7 @@ public static class UpdateChecker
             });
 
             // Exit only once the installer process exists; until then we own showing an error.
-            System.Windows.Forms.Application.Exit();
+            Application.Exit();
             return UpdateOutcome.Launched;
         }
         catch (Exception ex)

@@ -38,7 +38,7 @@ public static class UpdateVerifier
 
     /// <summary>Missing version parts count as 0, so "1.2" equals 1.2.0.0; an unreadable version is never newer.</summary>
     public static bool IsNewerThan(UpdateManifest manifest, Version current)
-        => System.Version.TryParse(manifest.Version, out var offered) && Full(offered) > Full(current);
+        => Version.TryParse(manifest.Version, out var offered) && Full(offered) > Full(current);
 
     private static Version Full(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 

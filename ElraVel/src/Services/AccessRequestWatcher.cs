@@ -68,7 +68,7 @@ public sealed class AccessRequestWatcher : IDisposable
                 using (var dialog = new IncomingRequestForm(result.Requester, result.Reason))
                 {
                     dialog.TopMost = true;
-                    allowed = dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK;
+                    allowed = dialog.ShowDialog() == DialogResult.OK;
                 }
 
                 // The answer is sent before logging and raising Approved, so if sending throws,

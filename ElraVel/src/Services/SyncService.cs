@@ -57,8 +57,7 @@ public class SyncService : IDisposable
     public async Task<bool> SyncNowAsync()
     {
         if (!ConfigManager.IsConfigured()) return false;
-        var host = _collector.Collect();
-        return await _api.SyncHostInfoAsync(host).ConfigureAwait(false);
+        return await _api.SyncHostInfoAsync(_collector.Collect()).ConfigureAwait(false);
     }
 
     /// <summary>Every 30 s: ensure enrollment, push metadata, keep the support flag set.</summary>
