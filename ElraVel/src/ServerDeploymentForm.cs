@@ -1,4 +1,3 @@
-// Forms/ServerDeploymentForm.cs
 // One-click server deployment — uploads PHP backend + initializes database
 // to Windows (DesktopServer / IIS / any web root) or Linux (SSH/SFTP).
 

@@ -8,7 +8,7 @@ using ElraVel.Core.Interfaces;
 namespace ElraVel.Services;
 
 /// <summary>
-/// THE UNIFIED CLIENT ENGINE: coordinates the background heartbeat, log upload and
+/// Coordinates the background heartbeat, log upload and
 /// software inventory loops.
 ///
 /// Which process runs it is decided by AgentRole, not by this class.
@@ -16,7 +16,7 @@ namespace ElraVel.Services;
 public class SyncService : IDisposable
 {
     // ---------------------------------------------------------------- schedule
-    public static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(30);
+    public static readonly TimeSpan HeartbeatInterval = TimeSpan.FromMilliseconds(AppConstants.HeartbeatIntervalMs);
     public static readonly TimeSpan SoftwareScanInterval = TimeSpan.FromMinutes(60);
     public static readonly TimeSpan LogFlushInterval = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan StartupDelay = TimeSpan.FromSeconds(5);
