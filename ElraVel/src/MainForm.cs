@@ -237,7 +237,7 @@ namespace ElraVel
             // The agent takes direct connections (Mode::IncomingSession).
             if (_isAgent)
             {
-                _sessionHost = new SessionHost(ShowBalloon);
+                _sessionHost = new SessionHost(ShowBalloon, this);
                 _sessionHost.ChatMessageReceived += (ip, _) => _lastChatIp = ip;
                 if (!_sessionHost.Start())
                 {

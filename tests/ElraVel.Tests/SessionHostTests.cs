@@ -33,7 +33,9 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
     [Fact]
     public void AWholeSessionCrossesAndIsAudited()
     {
-        using var host = Host(null);
+        using var tray = new Form(); // the tray application's window, whose thread the session windows share
+        tray.Show();
+        using var host = Host(null, tray);
         var password = SupportIdentity.Password;
         var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         var snapshots = int.Parse(_server.Sql("SELECT COUNT(*) FROM snapshots"));
@@ -76,10 +78,14 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
             audit.GetProperty("keysInjected").GetInt32(), audit.GetProperty("clicksInjected").GetInt32(),
             audit.GetProperty("endReason").GetString()));
         Assert.Contains("Deleted: 1" + Environment.NewLine + "  note.txt", audit.GetProperty("summary").GetString());
-        Until(() => Application.OpenForms.OfType<SessionSummaryForm>().Any(f => f.Controls["_body"].Text.EndsWith(
+        FormPump.PumpUntil(() => Application.OpenForms.OfType<SessionSummaryForm>().Any(f => !f.InvokeRequired && f.Controls["_body"].Text.EndsWith(
             Strings.Get("Summary_DeletedItem", 1) + Environment.NewLine + "    note.txt")));
         Assert.Equal(snapshots + 1, int.Parse(_server.Sql("SELECT COUNT(*) FROM snapshots")));
         Assert.NotEqual(password, SupportIdentity.Password);
+
+        host.Dispose(); // the session windows close with the host, the application's window stays
+        FormPump.PumpUntil(() => !Application.OpenForms.OfType<SessionSummaryForm>().Any(f => !f.InvokeRequired));
+        Assert.Contains(tray, Application.OpenForms.Cast<Form>());
     }
 
     [Theory]
@@ -199,9 +205,9 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
         relayListener.Stop();
     }
 
-    private SessionHost Host(TimeSpan? idleLimit)
+    private SessionHost Host(TimeSpan? idleLimit, Control? uiThread = null)
     {
-        var host = new SessionHost((_, _) => { }, _port, (_, _) => _allow, idleLimit);
+        var host = new SessionHost((_, _) => { }, _port, (_, _) => _allow, idleLimit, uiThread);
         Assert.True(host.Start());
         host.ChatMessageReceived += (_, text) => _chats.Add(text);
         return host;

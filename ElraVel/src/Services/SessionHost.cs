@@ -20,9 +20,9 @@ namespace ElraVel.Services;
 /// The agent side of remote sessions: takes the connections <see cref="SessionServer"/> hands over,
 /// secures them with this agent's certificate, decides who gets in, and runs each admitted
 /// <see cref="IncomingSession"/> with its windows here (indicator, chat, the consent prompt and
-/// the closing summary), which live on a UI thread of the host's own. As a session ends the
-/// password is rotated, before the viewer could reconnect with it; then its audit goes to the
-/// gateway with a snapshot of the screen.
+/// the closing summary), which live on the UI thread the host is given (the tray application's), or
+/// else on one of its own (the service). As a session ends the password is rotated, before the
+/// viewer could reconnect with it; then its audit goes to the gateway with a snapshot of the screen.
 /// </summary>
 public sealed class SessionHost : IDisposable
 {
@@ -34,25 +34,30 @@ public sealed class SessionHost : IDisposable
     private readonly int _port;
     private readonly Func<string, string, bool> _askConsent;
     private readonly TimeSpan? _idleLimit;
+    private readonly Control? _uiThread;
     private readonly List<IncomingSession> _sessions = new();
     private X509Certificate2? _certificate;
 
     // Touched on the UI thread only.
     private Control? _ui;
+    private System.Windows.Forms.Timer? _clipboard;
+    private Form? _prompt;
     private readonly Dictionary<IncomingSession, SessionIndicatorForm> _indicators = new();
     private readonly Dictionary<IncomingSession, ChatForm> _chats = new();
     private string _lastClipboard = "";
 
-    public SessionHost(Action<string, string> balloon) : this(balloon, SessionServer.DefaultPort, null, null) { }
+    /// <param name="uiThread">A control of the UI thread the session windows are to share; null gives them a thread of their own.</param>
+    public SessionHost(Action<string, string> balloon, Control? uiThread = null) : this(balloon, SessionServer.DefaultPort, null, null, uiThread) { }
 
     /// <param name="askConsent">Asks the person here whether (requester, reason) may come in; the Allow/Deny window when null.</param>
     /// <param name="idleLimit">How long a session may go unused; <see cref="SecurityPolicy.IdleSessionLimit"/> when null.</param>
-    public SessionHost(Action<string, string> balloon, int port, Func<string, string, bool>? askConsent, TimeSpan? idleLimit)
+    public SessionHost(Action<string, string> balloon, int port, Func<string, string, bool>? askConsent, TimeSpan? idleLimit, Control? uiThread = null)
     {
         _balloon = balloon;
         _port = port;
         _askConsent = askConsent ?? AskThePersonHere;
         _idleLimit = idleLimit;
+        _uiThread = uiThread;
     }
 
     public SessionServer? Server { get; private set; }
@@ -80,7 +85,8 @@ public sealed class SessionHost : IDisposable
             Log.Error(ex, "There is no certificate to secure incoming sessions with.");
             return false;
         }
-        StartUiThread();
+        if (_uiThread == null) StartUiThread();
+        else _uiThread.Invoke(new Action(StartUi));
         Server = new SessionServer(_port, Serve);
         return Server.Start();
     }
@@ -101,11 +107,7 @@ public sealed class SessionHost : IDisposable
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            _ui = new Control();
-            _ = _ui.Handle;
-            var clipboard = new System.Windows.Forms.Timer { Interval = 1000 };
-            clipboard.Tick += (_, _) => OfferClipboard();
-            clipboard.Start();
+            StartUi();
             ready.Set();
             Application.Run();
         })
@@ -116,6 +118,16 @@ public sealed class SessionHost : IDisposable
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
+    }
+
+    /// <summary>On the session windows' thread: the control they are reached through, and the clipboard timer.</summary>
+    private void StartUi()
+    {
+        _ui = new Control();
+        _ = _ui.Handle;
+        _clipboard = new System.Windows.Forms.Timer { Interval = 1000 };
+        _clipboard.Tick += (_, _) => OfferClipboard();
+        _clipboard.Start();
     }
 
     private void OnUi(Action action)
@@ -224,7 +236,7 @@ public sealed class SessionHost : IDisposable
     {
         return (bool)_ui!.Invoke(new Func<bool>(() =>
         {
-            using var prompt = new IncomingRequestForm(requester, reason) { TopMost = true };
+            using var prompt = _prompt = new IncomingRequestForm(requester, reason) { TopMost = true };
             using var timeout = new System.Windows.Forms.Timer { Interval = (int)ConsentTimeout.TotalMilliseconds };
             timeout.Tick += (_, _) => prompt.Close();
             timeout.Start();
@@ -329,8 +341,9 @@ public sealed class SessionHost : IDisposable
 
     /// <summary>
     /// Stops listening and ends the sessions, waiting a little for their audits to go out, then closes
-    /// the session windows. Their thread is left to end with the process: under Mono, ending its
-    /// message loop ends the application's own.
+    /// the session windows, and those alone when they share the application's thread. A thread of
+    /// their own is left to end with the process: under Mono, ending its message loop ends the
+    /// application's own.
     /// </summary>
     public void Dispose()
     {
@@ -346,7 +359,9 @@ public sealed class SessionHost : IDisposable
         }
         OnUi(() =>
         {
-            Application.OpenForms.Cast<Form>().Where(form => !form.InvokeRequired).ToList().ForEach(form => form.Close());
+            _clipboard!.Dispose();
+            Application.OpenForms.Cast<Form>().Where(form => !form.InvokeRequired && (form is SessionIndicatorForm
+                or SessionSummaryForm || form == _prompt || _chats.Values.Contains(form))).ToList().ForEach(form => form.Close());
             _ui!.Dispose();
         });
     }
