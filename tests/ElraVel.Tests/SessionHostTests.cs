@@ -20,6 +20,7 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
     private readonly ManagementServerFixture _server;
     private readonly int _port = FreePort();
     private readonly List<string> _chats = new();
+    private readonly List<int> _balloonThreads = new();
     private bool _allow = true;
 
     public SessionHostTests(ManagementServerFixture server)
@@ -82,6 +83,7 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
             Strings.Get("Summary_DeletedItem", 1) + Environment.NewLine + "    note.txt")));
         Assert.Equal(snapshots + 1, int.Parse(_server.Sql("SELECT COUNT(*) FROM snapshots")));
         Assert.NotEqual(password, SupportIdentity.Password);
+        Assert.Equal(new[] { Environment.CurrentManagedThreadId, Environment.CurrentManagedThreadId }, _balloonThreads); // "connected" and the chat line's, on the tray's thread
 
         host.Dispose(); // the session windows close with the host, the application's window stays
         FormPump.PumpUntil(() => !Application.OpenForms.OfType<SessionSummaryForm>().Any(f => !f.InvokeRequired));
@@ -207,7 +209,7 @@ public class SessionHostTests : RegistryFixture, IClassFixture<ManagementServerF
 
     private SessionHost Host(TimeSpan? idleLimit, Control? uiThread = null)
     {
-        var host = new SessionHost((_, _) => { }, _port, (_, _) => _allow, idleLimit, uiThread);
+        var host = new SessionHost((_, _) => _balloonThreads.Add(Environment.CurrentManagedThreadId), _port, (_, _) => _allow, idleLimit, uiThread);
         Assert.True(host.Start());
         host.ChatMessageReceived += (_, text) => _chats.Add(text);
         return host;

@@ -250,7 +250,7 @@ public sealed class SessionHost : IDisposable
         session.ChatReceived += text =>
         {
             ChatMessageReceived?.Invoke(audit.ViewerAddress, text);
-            _balloon("Message from " + audit.ViewerName, text);
+            OnUi(() => _balloon("Message from " + audit.ViewerName, text));
             OnUi(() => ShowChat(session, text));
         };
         session.ClipboardReceived += text => OnUi(() =>
@@ -265,9 +265,9 @@ public sealed class SessionHost : IDisposable
         lock (_sessions) _sessions.Add(session);
         if (Server == null) session.End(SessionEndReason.Disconnected); // admitted while the host was disposed
         OnUi(() => ShowSession(session));
-        _balloon("Mellavo", session.ChatOnly
+        OnUi(() => _balloon("Mellavo", session.ChatOnly
             ? audit.ViewerName + " opened a chat with you."
-            : audit.ViewerName + " is connected to this computer.");
+            : audit.ViewerName + " is connected to this computer."));
 
         session.Run();
 
